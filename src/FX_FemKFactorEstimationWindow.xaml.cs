@@ -1,0 +1,659 @@
+using ChannelProfileConfig.Fem;
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
+
+namespace ChannelProfileConfig
+{
+    public partial class FX_FemKFactorEstimationWindow : Window
+    {
+        private readonly FX_ChannelProfilePage FX_ChannelProfilePage;
+
+        private readonly ChannelProfilePage ChannelProfilePage;
+
+        private readonly FemProfile Profile;
+
+        private readonly ManningOptions Options;
+
+        private readonly ManningRoughness Roughness;
+
+        private readonly string Unit;
+
+        private readonly double Scale;
+
+        private readonly MainWindow mw = (MainWindow)Application.Current.MainWindow;
+
+        private readonly CancellationTokenSource cancellation = new CancellationTokenSource();
+
+        private readonly List<ResultRow> rows = new List<ResultRow>();
+
+        private static readonly SolidColorBrush SelectedRowBrush = new SolidColorBrush(Color.FromRgb(62, 86, 128));
+
+        private static readonly SolidColorBrush RefinementWarningBrush = new SolidColorBrush(Color.FromRgb(200, 210, 224));
+
+        private const string brushes = "#132543#142849#162c4f#172f55#19325c#1b3662#1c3968#1e3d6f#1f4075#21447c#234783#254b89#274f90#295297#2b569e#2d59a1#305ba5#325ea8#3461ac#3764af#3966b3#3b69b7#3e6cba#406fbe#4271c1#4474c5#4777c8#497acc#4b7dcf#4e80d3#5082d6#5385da#5588dd#588be1#5a8ee5#5d91e8#5f93ec#6296ef#6499f3#679cf6#699ffa#6da1fa#70a3fa#73a5fa#77a7fa#7aa9f9#7eacf9#81aef9#84b0f9#88b2f9#8bb4f9#8eb6f8#92b8f8#95baf8#9abdf8#9fc0f8#a3c3f9#a8c6f9#adc9f9#b1ccf9#b6cff9#bbd2f9#bfd5fa#c4d8fa#c9dbfa#cddefa";
+
+        private Color[] gradient;
+
+        private FemEstimateResult result;
+
+        private const double MaxKFactor = 2.0;
+
+        private ResultRow selectedRow;
+
+        private FemRect heatmapFrame;
+
+        private double heatmapScale;
+
+        public FX_FemKFactorEstimationWindow(FX_ChannelProfilePage channelProfilePage, FemProfile profile, ManningOptions options, string unit, ManningRoughness roughness)
+            : this(profile, options, unit, roughness)
+        {
+            FX_ChannelProfilePage = channelProfilePage;
+        }
+
+        public FX_FemKFactorEstimationWindow(ChannelProfilePage channelProfilePage, FemProfile profile, ManningOptions options, string unit, ManningRoughness roughness)
+            : this(profile, options, unit, roughness)
+        {
+            ChannelProfilePage = channelProfilePage;
+        }
+
+        private FX_FemKFactorEstimationWindow(FemProfile profile, ManningOptions options, string unit, ManningRoughness roughness)
+        {
+            InitializeComponent();
+            MainWindowBlocker.Block(this);
+            Owner = mw;
+            Profile = profile;
+            Options = options;
+            Roughness = roughness.Clone();
+            Unit = unit;
+            Scale = UnitScale(unit);
+            // Split on '#' with empty entries dropped, so the table becomes one colour per entry,
+            // lowest speed first.
+            gradient = brushes.Split(new char[1] { '#' }, StringSplitOptions.RemoveEmptyEntries).Select((string c) => (Color)ColorConverter.ConvertFromString("#" + c)).ToArray();
+            LinearGradientBrush linearGradientBrush = new LinearGradientBrush
+            {
+                StartPoint = new Point(0.0, 1.0),
+                EndPoint = new Point(0.0, 0.0)
+            };
+            for (int i = 0; i < gradient.Length; i++)
+            {
+                // Stop i sits at i/(n-1), so the first colour is at the bottom (offset 0) and the
+                // last at the top (offset 1), matching StartPoint (0,1) to EndPoint (0,0).
+                linearGradientBrush.GradientStops.Add(new GradientStop(gradient[i], (double)i / (double)(gradient.Length - 1)));
+            }
+            border_legend.Background = linearGradientBrush;
+            textblock_levels.Text = "Level [" + Unit + "]";
+            textblock_progress.Text = string.Format("Calculating {0} levels{1}...", options.Count, options.CheckRefinement ? " with mesh refinement check" : "");
+            // The calculation starts only once the window is loaded, so progress updates and the
+            // result have live controls to write to.
+            Loaded += async delegate
+            {
+                await Calculate();
+            };
+            // Closing cancels a running calculation; Calculate then sees the token and leaves the
+            // controls untouched.
+            Closed += delegate
+            {
+                cancellation.Cancel();
+                mw.Effect = null;
+                mw.Activate();
+            };
+        }
+
+        /// <summary>
+        /// Returns metres per unit, e.g. "cm" gives 0.01, so 250 cm becomes 2.5 m. An unknown unit
+        /// gives 0, which callers treat as unsupported.
+        /// </summary>
+        public static double UnitScale(string unit)
+        {
+            switch (unit)
+            {
+                case "mm":
+                    return 0.001;
+                case "cm":
+                    return 0.01;
+                case "m":
+                    return 1.0;
+                case "in":
+                    return 0.0254;
+                case "ft":
+                    return 0.3048;
+                default:
+                    return 0.0;
+            }
+        }
+
+        /// <summary>
+        /// For a free-form shape (shapeNumber 0) whose highest point lies between the ends, adds a
+        /// point at that height above each end so both walls reach it. Example: y = 0, 2, -1, 0.5
+        /// has highest 2 above both ends 0 and 0.5, so (x0, 2) is put first and (xlast, 2) last.
+        /// </summary>
+        public static ChannelProfile WithEndsAtHighestPoint(ChannelProfile channelProfile)
+        {
+            double[] x = channelProfile?.xCoordinates;
+            double[] y = channelProfile?.yCoordinates;
+            if (channelProfile == null || channelProfile.shapeNumber != 0 || x == null || y == null || x.Length != y.Length)
+            {
+                return channelProfile;
+            }
+            int n = x.Length;
+            // A closing point equal to the first is left out of the count, so it is neither tested
+            // as an end nor copied.
+            if (n > 1 && x[0] == x[n - 1] && y[0] == y[n - 1])
+            {
+                n--;
+            }
+            // Fewer than three distinct points cannot hold a peak between the ends; the profile is
+            // returned unchanged.
+            if (n < 3)
+            {
+                return channelProfile;
+            }
+            double highest = y.Take(n).Max();
+            // If an end is already the highest point, nothing is added and the same instance is
+            // returned, not a copy.
+            if (highest <= Math.Max(y[0], y[n - 1]))
+            {
+                return channelProfile;
+            }
+            List<double> xs = new List<double> { x[0] };
+            List<double> ys = new List<double> { highest };
+            xs.AddRange(x.Take(n));
+            ys.AddRange(y.Take(n));
+            xs.Add(x[n - 1]);
+            ys.Add(highest);
+            return new ChannelProfile
+            {
+                shapeNumber = channelProfile.shapeNumber,
+                unit = channelProfile.unit,
+                parameters = channelProfile.parameters,
+                xCoordinates = xs.ToArray(),
+                yCoordinates = ys.ToArray(),
+                xOffset = channelProfile.xOffset,
+                yOffset = channelProfile.yOffset,
+                levels = channelProfile.levels,
+                kFactors = channelProfile.kFactors,
+                hasSludge = channelProfile.hasSludge,
+                sludgeDepth = channelProfile.sludgeDepth,
+                roughness = channelProfile.roughness
+            };
+        }
+
+        /// <summary>
+        /// Converts the profile into metres for the FEM model. Returns false with a user message
+        /// when the unit is unknown or the geometry is missing; on failure profile is null.
+        /// </summary>
+        public static bool TryCreateFemProfile(ChannelProfile channelProfile, string unit, double xOffset, double yOffset, out FemProfile profile, out string error, string family = "FX")
+        {
+            profile = null;
+            error = "";
+            double num = UnitScale(unit);
+            if (num == 0.0)
+            {
+                error = "Unsupported length unit.";
+                return false;
+            }
+            FemProfile femProfile = new FemProfile
+            {
+                Family = family,
+                Shape = channelProfile.shapeNumber,
+                SensorX = xOffset * num,
+                SensorY = yOffset * num,
+                HasSludge = channelProfile.hasSludge,
+                Sludge = channelProfile.sludgeDepth * num
+            };
+            if (femProfile.Shape == 0)
+            {
+                if (channelProfile.xCoordinates == null || channelProfile.yCoordinates == null || channelProfile.xCoordinates.Length != channelProfile.yCoordinates.Length)
+                {
+                    error = "Warning: k-factors cannot be estimated before the channel geometry is defined!";
+                    return false;
+                }
+                List<FemPoint> list = new List<FemPoint>();
+                for (int i = 0; i < channelProfile.xCoordinates.Length; i++)
+                {
+                    list.Add(new FemPoint(channelProfile.xCoordinates[i] * num, channelProfile.yCoordinates[i] * num));
+                }
+                // Drops a closing point that repeats the first one, so the polygon is open before
+                // the ends are levelled.
+                if (list.Count > 1 && list[0].X == list[list.Count - 1].X && list[0].Y == list[list.Count - 1].Y)
+                {
+                    list.RemoveAt(list.Count - 1);
+                }
+                // Raises the lower end to the height of the higher end with a vertical wall.
+                // Example: first (0, 1), last (5, 2) puts (0, 2) in front, so both banks end at y
+                // = 2.
+                if (list.Count > 1)
+                {
+                    FemPoint first = list[0];
+                    FemPoint last = list[list.Count - 1];
+                    if (first.Y < last.Y)
+                    {
+                        list.Insert(0, new FemPoint(first.X, last.Y));
+                    }
+                    else if (last.Y < first.Y)
+                    {
+                        list.Add(new FemPoint(last.X, first.Y));
+                    }
+                }
+                femProfile.Coordinates = list.ToArray();
+            }
+            else
+            {
+                if (channelProfile.parameters == null)
+                {
+                    error = "Warning: k-factors cannot be estimated before the channel geometry is defined!";
+                    return false;
+                }
+                List<double> list2 = channelProfile.parameters.Select((double v) => v * num).ToList();
+                // For the "FX" family, shapes 3 and up take one more parameter than the "WL"
+                // count; when only the "WL" count is given, the first value is repeated to fill
+                // it.
+                if (family == "FX" && femProfile.Shape >= 3 && list2.Count == FemGeometry.ParameterCount(femProfile.Shape, "WL"))
+                {
+                    list2.Add(list2[0]);
+                }
+                femProfile.Parameters = list2.ToArray();
+            }
+            profile = femProfile;
+            return true;
+        }
+
+        private async Task Calculate()
+        {
+            Progress<int> progress = new Progress<int>(delegate (int value)
+            {
+                progressbar_calculation.Value = value;
+            });
+            CancellationToken token = cancellation.Token;
+            try
+            {
+                // The solver runs off the UI thread. Progress<int> was created on the UI thread,
+                // so its callback updates the bar there.
+                result = await Task.Run(() => ManningEstimator.Calculate(Profile, Options, token, progress));
+            }
+            catch (Exception ex)
+            {
+                result = new FemEstimateResult
+                {
+                    Error = ex.Message
+                };
+            }
+            // After cancellation, usually because the window closed, the controls are no longer
+            // touched.
+            if (token.IsCancellationRequested || result.Cancelled)
+            {
+                return;
+            }
+            if (!result.Succeeded)
+            {
+                textblock_progress.Text = "The k-factors could not be estimated.\n\n" + result.Error;
+                progressbar_calculation.Visibility = Visibility.Collapsed;
+                return;
+            }
+            stackpanel_progress.Visibility = Visibility.Collapsed;
+            scrollviewer_results.Visibility = Visibility.Visible;
+            textblock_warning.Text = result.Warning;
+            if (result.DebugInfo.Length > 0)
+            {
+                Console.WriteLine("FEM k-factor estimation: " + result.DebugInfo);
+                if (MainWindow.ZalririxDebug)
+                {
+                    textblock_warning.Text = (result.Warning.Length > 0 ? result.Warning + "\n\n" : "") + "[debug]\n" + result.DebugInfo;
+                }
+            }
+            FillTable();
+            button_export.IsEnabled = true;
+            button_accept.IsEnabled = true;
+        }
+
+        private void FillTable()
+        {
+            // Levels are added in reverse order, so the highest level is the top row and the first
+            // one selected.
+            for (int num = result.Hydraulics.Count - 1; num >= 0; num--)
+            {
+                ResultRow row = new ResultRow
+                {
+                    Hydraulic = result.Hydraulics[num],
+                    Panel = new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        Background = Brushes.Transparent,
+                        Cursor = Cursors.Hand
+                    }
+                };
+                HydraulicLevel hydraulicLevel = row.Hydraulic;
+                string text = mw.formatLevelStringForChannelProfile(hydraulicLevel.Level / Scale, Unit);
+                row.Panel.Children.Add(Cell(text, null));
+                row.Panel.Children.Add(Cell(FormatKFactor(hydraulicLevel.KFactor), null));
+                // An interpolated level has no mesh of its own, so its refinement figures come
+                // from the nearest solved level above it, or from itself if there is none. In
+                // debug mode its own values are shown.
+                HydraulicLevel refLevel = ((hydraulicLevel.Interpolated && !MainWindow.ZalririxDebug) ? (SolvedLevelAbove(hydraulicLevel) ?? hydraulicLevel) : hydraulicLevel);
+                string text2 = ((result.RefinementChecked && !double.IsNaN(refLevel.RefinementChange)) ? (refLevel.RefinementChange * 100.0).ToString("0.0") + " %" : "–");
+                // A refinement change above 0.05 (more than 5 %) is highlighted.
+                Border border = Cell(text2, (refLevel.RefinementChange > 0.05) ? RefinementWarningBrush : null);
+                if (refLevel.BaseMeshError != null)
+                {
+                    // The level is written again only when the figures come from a different level
+                    // than the row's own.
+                    border.ToolTip = BaseMeshFailureTooltip(object.ReferenceEquals(refLevel, hydraulicLevel) ? text : FX_ChannelProfilePage_ViewModel.FormatAxisValue(refLevel.Level / Scale, Unit), Unit, refLevel.BaseMeshError);
+                    ToolTipService.SetInitialShowDelay(border, 300);
+                    ToolTipService.SetShowDuration(border, 60000);
+                }
+                row.Panel.Children.Add(border);
+                Button button = new Button
+                {
+                    Width = 75.0,
+                    Content = "Delete",
+                    Style = base.Resources["myButton"] as Style
+                };
+                button.Click += delegate
+                {
+                    DeleteRow(row);
+                };
+                row.Panel.Children.Add(button);
+                row.Panel.MouseLeftButtonDown += delegate
+                {
+                    SelectRow(row);
+                };
+                rows.Add(row);
+                stackpanel_kFactors.Children.Add(row.Panel);
+            }
+            SetHeatmapFrame();
+            SelectRow(rows.FirstOrDefault());
+        }
+
+        /// <summary>
+        /// Keeps only the first sentence of the error, up to and including the first ". ", so the
+        /// tooltip stays short.
+        /// </summary>
+        public static string BaseMeshFailureTooltip(string level, string unit, string baseMeshError)
+        {
+            int num = baseMeshError.IndexOf(". ");
+            string text = ((num >= 0) ? baseMeshError.Substring(0, num + 1) : baseMeshError);
+            return string.Format("No refinement - solved only on the refined mesh; the base mesh failed: Level {0} {1}: {2}", level, unit, text);
+        }
+
+        /// <summary>
+        /// The nearest level above h that was solved and has a heatmap; null if there is none.
+        /// </summary>
+        private HydraulicLevel SolvedLevelAbove(HydraulicLevel h)
+        {
+            return result.Hydraulics.Where((HydraulicLevel l) => !l.Interpolated && l.Heatmap != null && l.Level > h.Level).OrderBy((HydraulicLevel l) => l.Level).FirstOrDefault();
+        }
+
+        private Border Cell(string text, Brush foreground)
+        {
+            TextBlock textBlock = new TextBlock
+            {
+                Text = text,
+                Style = base.Resources["myTextblock"] as Style
+            };
+            if (foreground != null)
+            {
+                textBlock.Foreground = foreground;
+            }
+            return new Border
+            {
+                Style = base.Resources["myBorder"] as Style,
+                Child = textBlock
+            };
+        }
+
+        private static string FormatKFactor(double k)
+        {
+            return k.ToString("0.000");
+        }
+
+        private void DeleteRow(ResultRow row)
+        {
+            rows.Remove(row);
+            stackpanel_kFactors.Children.Remove(row.Panel);
+            if (selectedRow == row)
+            {
+                SelectRow(rows.FirstOrDefault());
+            }
+            button_accept.IsEnabled = rows.Count > 0;
+        }
+
+        private void SelectRow(ResultRow row)
+        {
+            if (selectedRow != null)
+            {
+                selectedRow.Panel.Background = Brushes.Transparent;
+            }
+            selectedRow = row;
+            if (row == null)
+            {
+                image_heatMap.Source = null;
+                textblock_details.Text = "";
+                textblock_vHigh.Text = "";
+                return;
+            }
+            row.Panel.Background = SelectedRowBrush;
+            HydraulicLevel hydraulic = row.Hydraulic;
+            textblock_title.Text = "Velocity distribution at level " + mw.formatLevelStringForChannelProfile(hydraulic.Level / Scale, Unit) + " " + Unit;
+            // An interpolated level borrows the picture of the solved level above it, cut off at
+            // its own height.
+            HydraulicLevel hydraulicLevel = (hydraulic.Interpolated ? SolvedLevelAbove(hydraulic) : null);
+            if (hydraulic.Interpolated && (MainWindow.ZalririxDebug || hydraulicLevel == null))
+            {
+                ShowHeatmap(hydraulicLevel?.Heatmap, hydraulic.Level);
+                textblock_vHigh.Text = ((hydraulicLevel != null) ? (hydraulicLevel.MaxVelocity.ToString("0.00") + "\nm/s") : "");
+                textblock_details.Text = (hydraulic.FromNearestLevel ? "No FEM solution at this level. The k-factor is taken from the nearest solved level." : "No FEM solution at this level. The k-factor is interpolated linearly between the neighbouring levels.");
+                if (hydraulicLevel != null)
+                {
+                    textblock_details.Text += string.Format("\nThe picture shows the velocity distribution of the solved level {0} {1}, cut off at this level.", FX_ChannelProfilePage_ViewModel.FormatAxisValue(hydraulicLevel.Level / Scale, Unit), Unit);
+                }
+            }
+            else
+            {
+                // In the normal case an interpolated row shows the solved level's figures and a
+                // picture cut at the row's level. A solved row shows its full picture (no cut).
+                if (hydraulicLevel != null)
+                {
+                    hydraulic = hydraulicLevel;
+                }
+                ShowHeatmap(hydraulic.Heatmap, hydraulicLevel != null ? row.Hydraulic.Level : double.PositiveInfinity);
+                textblock_vHigh.Text = hydraulic.MaxVelocity.ToString("0.00") + "\nm/s";
+                textblock_details.Text = string.Format("Mean velocity (Manning) {0:0.000} m/s   Radar footprint surface velocity {1:0.000} m/s over {2:0.000} m\nWetted area {3:0.000} m²   Hydraulic radius {4:0.000} m   Reynolds number {5:0}   Roughness length z0 {6:G3} m\nMesh {7} nodes / {8} elements   Solver {9} iterations, residual {10:0.0E+0}", hydraulic.MeanVelocity, hydraulic.SurfaceVelocity, hydraulic.FootprintWidth, hydraulic.Area, hydraulic.HydraulicRadius, hydraulic.Reynolds, hydraulic.RoughnessLength, hydraulic.Nodes, hydraulic.Elements, hydraulic.Iterations, hydraulic.Residual);
+                if (hydraulic.Pools > 1 || hydraulic.IgnoredPools > 0)
+                {
+                    textblock_details.Text += $"\nSeparate wet pools: {hydraulic.Pools} solved" + ((hydraulic.IgnoredPools > 0) ? $", {hydraulic.IgnoredPools} ignored ({hydraulic.IgnoredShare:0.000%} of the flow)" : "");
+                }
+                // The composite n is shown only when roughness can vary across the section: there
+                // are zones, or sludge with its own roughness.
+                if (Options.Zones.Count > 0 || (Profile.HasSludge && Options.SludgeRoughness != Options.Roughness))
+                {
+                    textblock_details.Text += "\nComposite Manning n of the wetted section: " + hydraulic.ManningN.ToString("0.0000");
+                }
+            }
+        }
+
+        /// <summary>
+        /// One frame encloses every heatmap, so all levels are drawn at the same scale and position
+        /// and can be compared when switching rows.
+        /// </summary>
+        private void SetHeatmapFrame()
+        {
+            List<FemHeatmap> list = result.Hydraulics.Where((HydraulicLevel l) => l.Heatmap != null).Select((HydraulicLevel l) => l.Heatmap).ToList();
+            if (list.Count == 0)
+            {
+                return;
+            }
+            heatmapFrame = new FemRect
+            {
+                MinX = list.Min((FemHeatmap m) => m.Left),
+                MaxX = list.Max((FemHeatmap m) => m.Right),
+                MinY = list.Min((FemHeatmap m) => m.Bottom),
+                MaxY = list.Max((FemHeatmap m) => m.Top)
+            };
+            // The longer side of the frame maps to 1000 canvas units. Example: a frame 4 m wide
+            // and 2 m high gives a scale of 250 and a canvas of 1000 x 500.
+            heatmapScale = 1000.0 / Math.Max(heatmapFrame.Width, heatmapFrame.Height);
+            canvas_heatMap.Width = heatmapFrame.Width * heatmapScale;
+            canvas_heatMap.Height = heatmapFrame.Height * heatmapScale;
+        }
+
+        private void ShowHeatmap(FemHeatmap heatmap, double cutLevel = double.PositiveInfinity)
+        {
+            if (heatmap == null)
+            {
+                image_heatMap.Source = null;
+                return;
+            }
+            image_heatMap.Source = CreateHeatmap(heatmap, cutLevel);
+            Canvas.SetLeft(image_heatMap, (heatmap.Left - heatmapFrame.MinX) * heatmapScale);
+            // Canvas y grows downward, so the offset is measured from the frame's top (MaxY).
+            Canvas.SetTop(image_heatMap, (heatmapFrame.MaxY - heatmap.Top) * heatmapScale);
+            image_heatMap.Width = (heatmap.Right - heatmap.Left) * heatmapScale;
+            image_heatMap.Height = (heatmap.Top - heatmap.Bottom) * heatmapScale;
+        }
+
+        private BitmapSource CreateHeatmap(FemHeatmap heatmap, double cutLevel = double.PositiveInfinity)
+        {
+            // Four bytes per pixel (Bgra32), all zero by default, so NaN cells stay fully
+            // transparent.
+            byte[] array = new byte[heatmap.Width * heatmap.Height * 4];
+            int num = 0;
+            if (cutLevel < heatmap.Top)
+            {
+                // Number of top pixel rows above the cut level, left transparent. Example: Top 2
+                // m, Bottom 0 m, 100 rows, cut at 1.5 m: 0.25 * 100 - 0.5 = 24.5, rounded up to 25
+                // rows.
+                num = Math.Max(0, (int)Math.Ceiling((heatmap.Top - cutLevel) / (heatmap.Top - heatmap.Bottom) * (double)heatmap.Height - 0.5));
+            }
+            for (int i = num * heatmap.Width; i < heatmap.Values.Length; i++)
+            {
+                float num2 = heatmap.Values[i];
+                if (float.IsNaN(num2))
+                {
+                    continue;
+                }
+                // Values must lie in 0..1; they are scaled to the last gradient index and rounded,
+                // so 0 is the darkest colour and 1 the brightest.
+                Color color = gradient[(int)Math.Round(num2 * (float)(gradient.Length - 1))];
+                // Byte order is B, G, R, A to match PixelFormats.Bgra32.
+                array[4 * i] = color.B;
+                array[4 * i + 1] = color.G;
+                array[4 * i + 2] = color.R;
+                array[4 * i + 3] = 255;
+            }
+            BitmapSource bitmapSource = BitmapSource.Create(heatmap.Width, heatmap.Height, 96.0, 96.0, PixelFormats.Bgra32, null, array, heatmap.Width * 4);
+            // Freezing makes the bitmap read-only and lets it be shared across threads.
+            bitmapSource.Freeze();
+            return bitmapSource;
+        }
+
+        private void button_accept_Clicked(object sender, RoutedEventArgs e)
+        {
+            // Values above 2 are capped when written back; the user is warned once before that.
+            if (rows.Any((ResultRow row) => row.Hydraulic.KFactor > 2.0))
+            {
+                // The window is disabled while the message box is open, and the blur on the main
+                // window is set again afterwards.
+                IsEnabled = false;
+                MessageBoxWindow.Show("", "Warning: One or more k-factor values exceeded the value of 2 and will be capped to 2. The radar position for this channel profile is not optimal - it is recommended to position the radar above the deepest point of the channel.", MessageBoxWindow.MessageBoxButton.OK);
+                mw.Effect = new BlurEffect();
+                IsEnabled = true;
+            }
+            // This window has two owners. A ChannelProfilePage gets the values through its own
+            // tables; otherwise the FX page's view model is refilled.
+            if (ChannelProfilePage != null)
+            {
+                AcceptWL();
+                return;
+            }
+            FX_ChannelProfilePage.VM.KFactors.Clear();
+            foreach (ResultRow row in rows)
+            {
+                FX_ChannelProfilePage_KFactorRow_ViewModel fX_ChannelProfilePage_KFactorRow_ViewModel = new FX_ChannelProfilePage_KFactorRow_ViewModel(FX_ChannelProfilePage.VM);
+                fX_ChannelProfilePage_KFactorRow_ViewModel.Level = mw.formatLevelStringForChannelProfile(row.Hydraulic.Level / Scale, Unit);
+                // The written k-factor is capped at 2 and formatted with three decimals, the same
+                // as in the table.
+                fX_ChannelProfilePage_KFactorRow_ViewModel.KFactor = FormatKFactor(Math.Min(row.Hydraulic.KFactor, 2.0));
+                FX_ChannelProfilePage.VM.KFactors.Add(fX_ChannelProfilePage_KFactorRow_ViewModel);
+                FX_ChannelProfilePage.VM.SetKfactor(fX_ChannelProfilePage_KFactorRow_ViewModel);
+            }
+            // The cloned roughness is handed back only on accept, so cancelling leaves the page's
+            // roughness as it was.
+            FX_ChannelProfilePage.VM.Roughness = Roughness;
+            Close();
+        }
+
+        private void AcceptWL()
+        {
+            double[] array = new double[rows.Count];
+            double[] array2 = new double[rows.Count];
+            for (int i = 0; i < rows.Count; i++)
+            {
+                // The level is sent as the formatted text parsed back to a number, so it matches
+                // the rounding shown in the table.
+                RegexFloatMatch.IsFloat(mw.formatLevelStringForChannelProfile(rows[i].Hydraulic.Level / Scale, Unit), out array[i]);
+                // Capped at 2 and rounded to three decimals, matching FormatKFactor.
+                array2[i] = Math.Round(Math.Min(rows[i].Hydraulic.KFactor, 2.0), 3);
+            }
+            ChannelProfilePage.EmptyTable(ChannelProfilePage.stackpanel_kFactor);
+            ChannelProfilePage.CreateAndFillTables((array, array2), ChannelProfilePage.stackpanel_kFactor);
+            ChannelProfilePage.Roughness = Roughness;
+            Close();
+        }
+
+        private void button_export_Clicked(object sender, RoutedEventArgs e)
+        {
+            SaveFileDialog saveFileDialog = new SaveFileDialog
+            {
+                Filter = "CSV file (*.csv)|*.csv",
+                FileName = "k-factor FEM report.csv"
+            };
+            // A closed or cancelled dialog returns null or false; both mean nothing is written.
+            if (!(saveFileDialog.ShowDialog(this) ?? false))
+            {
+                return;
+            }
+            try
+            {
+                FemReport.Write(saveFileDialog.FileName, result);
+            }
+            catch (Exception ex)
+            {
+                // A write failure is shown in the warning area and the window stays open.
+                textblock_warning.Text = "The report could not be saved: " + ex.Message;
+            }
+        }
+
+        private void checkbox_drawnToScale_Clicked(object sender, RoutedEventArgs e)
+        {
+            // When checked, both axes keep the same scale (Uniform); otherwise the picture is
+            // stretched to fill the area.
+            viewbox_heatMap.Stretch = ((checkbox_drawnToScale.IsChecked ?? false) ? Stretch.Uniform : Stretch.Fill);
+        }
+
+        private void button_cancel_Clicked(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        /// <summary>
+        /// Links one result level to its table row; deleting the row removes it from both rows and
+        /// the panel.
+        /// </summary>
+        private sealed class ResultRow
+        {
+            public HydraulicLevel Hydraulic;
+
+            public StackPanel Panel;
+        }
+    }
+}
