@@ -1,4 +1,3 @@
-using ChannelProfileConfig.TUView;
 using System.Linq;
 using System.Media;
 using System.Windows;

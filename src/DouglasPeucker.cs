@@ -1,4 +1,3 @@
-using ChannelProfileConfig.TUView;
 using Clipper2Lib;
 using System;
 using System.Linq;

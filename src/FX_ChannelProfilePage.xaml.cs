@@ -6,7 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ChannelProfileConfig.Types.Decagon;
 using MathNet.Numerics.Distributions;
 using System.Windows.Media.Effects;
 

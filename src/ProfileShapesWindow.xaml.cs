@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using ChannelProfileConfig.Properties;
 
 namespace ChannelProfileConfig
 {

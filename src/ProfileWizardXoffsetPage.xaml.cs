@@ -67,7 +67,7 @@ namespace ChannelProfileConfig
                         ChannelProfile.parameters = MoveSecondToLast(ChannelProfile.parameters);
                     }
                     FX_ChannelProfilePage page = new FX_ChannelProfilePage();
-                    page.VM.InitializeChannelProfilePage(ChannelProfile, isLoaded: false);
+                    page.VM.InitializeChannelProfilePage(ChannelProfile, loadedFromDevice: false);
                     mw.frame_main.Content = page;
                 }
             }
