@@ -93,8 +93,7 @@ namespace ChannelProfileConfig
             // from the combobox labels always triggers a conversion.
             if (Unit != ComboboxUnit) // Combobox index changed from default (e.g. mm to cm) => need to covert the coordinates.
             {
-                // Argument order (target, source) decides whether the ratio multiplies or divides;
-                // swapping them inverts the conversion.
+                // The ratio maps from the file unit chosen in the combobox to the page unit.
                 double ratio = mw.GetUnitRatio(ComboboxUnit, Unit, MainWindow.LXUnitsDictionary, MainWindow.LXUnitsRatioDictionary);
                 for (int i = 0; i < First.Length; i++)
                 {
@@ -104,7 +103,6 @@ namespace ChannelProfileConfig
                     Second[i] = ratio * Second[i];
                 }
             }
-            mw.SelectedUnit = ComboboxUnit;
 
             ChannelProfilePage.EmptyTable(ChannelProfilePage.stackpanel_coordinates);
             ChannelProfilePage.EmptyTable(ChannelProfilePage.stackpanel_kFactor);

@@ -56,9 +56,10 @@ namespace ChannelProfileConfig
                 mw.WizardGeometryDefined = true;
                 mw.Activate();
                 if (mw.IsWL) {
-                    // In WL mode the existing page is refilled; otherwise a fresh FX page replaces
-                    // the main frame content.
+                    // In WL mode the page handed to the wizard is filled and shown; otherwise a fresh
+                    // FX page replaces the main frame content.
                     ChannelProfilePage.InitializeChannelProfilePage(ChannelProfile, isLoaded: false);
+                    mw.frame_main.Content = ChannelProfilePage;
                 }
                 else {
                     // For shapes above 3 outside WL mode the second parameter is moved to the end,

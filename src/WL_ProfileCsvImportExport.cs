@@ -31,9 +31,6 @@ namespace ChannelProfileConfig
 
             if (openFileDialog.ShowDialog() == true)
             {
-                // The WL table is emptied as soon as a file is picked, before the read and parse,
-                // so a failed read still leaves it empty.
-                profilePage.EmptyTable(profilePage.stackpanel_coordinates);
                 String name = System.IO.Path.GetFileName(openFileDialog.FileName);
                 String directory = System.IO.Path.GetDirectoryName(openFileDialog.FileName) + "\\" + name;
 
