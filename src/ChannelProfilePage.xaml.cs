@@ -77,9 +77,10 @@ namespace ChannelProfileConfig
 
             if (!isLoaded && channelProfile.shapeNumber != 0)
             {
-                textbox_xOffset.Text = mw.formatLevelStringForChannelProfile(channelProfile.xOffset);
-                textbox_yOffset.Text = mw.formatLevelStringForChannelProfile(channelProfile.yOffset);
-                CommitOffsets();
+                textbox_xOffset.Text = channelProfile.xOffset.ToString();
+                textbox_yOffset.Text = channelProfile.yOffset.ToString();
+                SetOffset(textbox_xOffset, button_setXOffset, textblock_xOffset, value => channelProfile.xOffset = value);
+                SetOffset(textbox_yOffset, button_setYOffset, textblock_distance, value => channelProfile.yOffset = value);
             }
 
             EmptyTable(stackpanel_coordinates);
@@ -246,14 +247,23 @@ namespace ChannelProfileConfig
             draw.DrawLines(stackpanel_kFactor);
         }
 
-        private void CommitOffsets()
+        /// <summary>
+        /// Parses an offset box; a number is stored, shown formatted in the box and the plot label,
+        /// and committed (bold, Set hidden).
+        /// </summary>
+        private bool SetOffset(TextBox textBox, Button setButton, TextBlock label, Action<double> store)
         {
-            textblock_xOffset.Text = textbox_xOffset.Text + " " + Unit;
-            textblock_distance.Text = textbox_yOffset.Text + " " + Unit;
-            textbox_xOffset.FontWeight = FontWeights.Bold;
-            textbox_yOffset.FontWeight = FontWeights.Bold;
-            button_setXOffset.Visibility = Visibility.Hidden;
-            button_setYOffset.Visibility = Visibility.Hidden;
+            if (!RegexFloatMatch.IsFloat(textBox.Text, out double offset))
+            {
+                ShowMessage("Invalid input format!");
+                return false;
+            }
+            store(offset);
+            textBox.Text = mw.formatLevelStringForChannelProfile(offset);
+            label.Text = textBox.Text + " " + Unit;
+            textBox.FontWeight = FontWeights.Bold;
+            setButton.Visibility = Visibility.Hidden;
+            return true;
         }
 
         private void ShowMessage(string message)
@@ -307,32 +317,14 @@ namespace ChannelProfileConfig
 
         private void button_setXOffset_Clicked(object sender, RoutedEventArgs e)
         {
-            if (RegexFloatMatch.IsFloat(textbox_xOffset.Text, out double xOffset))
-            {
-                ChannelProfile.xOffset = xOffset;
-                textbox_xOffset.Text = mw.formatLevelStringForChannelProfile(xOffset);
-                textblock_xOffset.Text = textbox_xOffset.Text + " " + Unit;
-                textbox_xOffset.FontWeight = FontWeights.Bold;
-                button_setXOffset.Visibility = Visibility.Hidden;
+            if (SetOffset(textbox_xOffset, button_setXOffset, textblock_xOffset, value => ChannelProfile.xOffset = value))
                 DrawProfile();
-            }
-            else
-                ShowMessage("Invalid input format!");
         }
 
         private void button_setYOffset_Clicked(object sender, RoutedEventArgs e)
         {
-            if (RegexFloatMatch.IsFloat(textbox_yOffset.Text, out double yOffset))
-            {
-                ChannelProfile.yOffset = yOffset;
-                textbox_yOffset.Text = mw.formatLevelStringForChannelProfile(yOffset);
-                textblock_distance.Text = textbox_yOffset.Text + " " + Unit;
-                textbox_yOffset.FontWeight = FontWeights.Bold;
-                button_setYOffset.Visibility = Visibility.Hidden;
+            if (SetOffset(textbox_yOffset, button_setYOffset, textblock_distance, value => ChannelProfile.yOffset = value))
                 DrawProfile();
-            }
-            else
-                ShowMessage("Invalid input format!");
         }
 
         private void textbox_xOffset_TextChanged(object sender, TextChangedEventArgs e)
