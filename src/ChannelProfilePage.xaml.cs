@@ -83,12 +83,8 @@ namespace ChannelProfileConfig
                 SetOffset(textbox_yOffset, button_setYOffset, textblock_distance, value => channelProfile.yOffset = value);
             }
 
-            EmptyTable(stackpanel_coordinates);
-            EmptyTable(stackpanel_kFactor);
-            if (x != null && y != null)
-                CreateAndFillTables((x, y), stackpanel_coordinates);
-            if (levels != null && kFactors != null)
-                CreateAndFillTables((levels, kFactors), stackpanel_kFactor);
+            FillTable((x ?? new double[0], y ?? new double[0]), stackpanel_coordinates);
+            FillTable((levels ?? new double[0], kFactors ?? new double[0]), stackpanel_kFactor);
             DrawProfile();
         }
 
@@ -97,6 +93,12 @@ namespace ChannelProfileConfig
         /// sorted by descending level.
         /// </summary>
         public void CreateAndFillTables((double[] first, double[] second) values, StackPanel table)
+        {
+            FillTable(values, table);
+            DrawProfile();
+        }
+
+        private void FillTable((double[] first, double[] second) values, StackPanel table)
         {
             EmptyTable(table);
             var pairs = values.first.Zip(values.second, (first, second) => (first, second));
@@ -110,7 +112,6 @@ namespace ChannelProfileConfig
                 row.Children[2].Visibility = Visibility.Hidden;
             }
             SyncTable(table);
-            DrawProfile();
         }
 
         /// <summary>
@@ -215,10 +216,10 @@ namespace ChannelProfileConfig
         /// Draws the profile, the sensor and the k-factor curve; the drawing also sets the plot
         /// range xLow..yHigh that the k-factor windows read.
         /// </summary>
-        private void DrawProfile()
+        private DrawChannelProfile DrawProfile()
         {
             if (ChannelProfile == null)
-                return;
+                return null;
             DrawChannelProfile draw = new DrawChannelProfile(this);
             double[] p = ChannelProfile.parameters;
             switch (ChannelProfile.shapeNumber)
@@ -245,6 +246,7 @@ namespace ChannelProfileConfig
             draw.SetYOffsetCanvas();
             path_kFactor.Data = null;
             draw.DrawLines(stackpanel_kFactor);
+            return draw;
         }
 
         /// <summary>
@@ -448,11 +450,11 @@ namespace ChannelProfileConfig
         /// </summary>
         private void button_estimateKFactors_Clicked(object sender, RoutedEventArgs e)
         {
-            DrawProfile();
+            DrawChannelProfile draw = DrawProfile();
             int numberOfPoints = ChannelProfile.shapeNumber == 0 ? ChannelProfile.xCoordinates.Length : 4;
             if (textbox_xOffset.Text == "" || textbox_yOffset.Text == ""
                 || button_setXOffset.Visibility == Visibility.Visible || button_setYOffset.Visibility == Visibility.Visible
-                || !new DrawChannelProfile(this).DrawSensor(xLow, xHigh, ChannelProfile.xOffset, yLow, yHigh, ChannelProfile.yOffset, numberOfPoints))
+                || !draw.DrawSensor(xLow, xHigh, ChannelProfile.xOffset, yLow, yHigh, ChannelProfile.yOffset, numberOfPoints))
             {
                 ShowMessage("Warning: k-factors cannot be estimated before the radar position is defined!");
                 return;
