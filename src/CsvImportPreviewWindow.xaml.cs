@@ -68,12 +68,14 @@ namespace ChannelProfileConfig
             // Display first and last points in textblocks.
             if (First.Length != 0)
             {
-                // Assumes Second is at least as long as First and both hold at least two points; a
-                // single-point file throws on index 1.
+                // Assumes Second is at least as long as First.
                 textblock_xFirst.Text = First[0].ToString("F6");
                 textblock_yFirst.Text = Second[0].ToString("F6");
-                textblock_xSecond.Text = First[1].ToString("F6");
-                textblock_ySecond.Text = Second[1].ToString("F6");
+                if (First.Length > 1)
+                {
+                    textblock_xSecond.Text = First[1].ToString("F6");
+                    textblock_ySecond.Text = Second[1].ToString("F6");
+                }
                 textblock_xLast.Text = First[First.Length - 1].ToString("F6");
                 textblock_yLast.Text = Second[Second.Length - 1].ToString("F6");
             }
