@@ -38,7 +38,7 @@ namespace ChannelProfileConfig
 
 				if (configurationFromXml.shapeNumber == 0)
 				{
-					(double[] x, double[] y) = (configurationFromXml.x, configurationFromXml.y);
+					(double[] x, double[] y) = (configurationFromXml.x ?? new double[0], configurationFromXml.y ?? new double[0]);
 					if(multiplier != 1.0)
 					{
 						for(int i=0; i<x.Length; i++)
@@ -132,6 +132,21 @@ namespace ChannelProfileConfig
 
 				} else
 				{
+					int shapeParamCount = GetWLShapeParamCount(configurationFromXml.shapeNumber);
+					// A shape of 3 or above with one more parameter than its shape needs, and with
+					// first and last parameters that differ, is read as an elliptical segment and
+					// rejected before the page or the profile is changed.
+					if (configurationFromXml.shapeNumber >= 3 && shapeParamCount > 0 && configurationFromXml.shapeParams.Length == shapeParamCount + 1
+						&& configurationFromXml.shapeParams[0] != configurationFromXml.shapeParams[configurationFromXml.shapeParams.Length - 1])
+					{
+						mw.Effect = new BlurEffect();
+						MessageBoxWindow.Show("", "This profile contains an elliptical segment, which is not supported by this device. Only circular segments are supported.");
+						mw.Effect = null;
+						mw.Activate();
+						
+						return;
+					}
+
 					if (multiplier != 1.0)
 					{
 						configurationFromXml.xOffset = multiplier * configurationFromXml.xOffset;
@@ -159,22 +174,6 @@ namespace ChannelProfileConfig
 					profile.yOffset = configurationFromXml.yOffset;
 					profile.parameters = new double[configurationFromXml.shapeParams.Length];
 					profile.parameters = configurationFromXml.shapeParams;
-
-					int shapeParamCount = GetWLShapeParamCount(configurationFromXml.shapeNumber);
-					// A shape of 3 or above with one more parameter than its shape needs, and with
-					// first and last parameters that differ, is read as an elliptical segment and
-					// rejected. The profile fields were already overwritten above, but the page is
-					// not reinitialised.
-					if (configurationFromXml.shapeNumber >= 3 && shapeParamCount > 0 && configurationFromXml.shapeParams.Length == shapeParamCount + 1
-						&& configurationFromXml.shapeParams[0] != configurationFromXml.shapeParams[configurationFromXml.shapeParams.Length - 1])
-					{
-						mw.Effect = new BlurEffect();
-						MessageBoxWindow.Show("", "This profile contains an elliptical segment, which is not supported by this device. Only circular segments are supported.");
-						mw.Effect = null;
-						mw.Activate();
-						
-						return;
-					}
 
 					page.InitializeChannelProfilePage(profile, true);
 				}
@@ -555,8 +554,9 @@ namespace ChannelProfileConfig
 					config = (ProfileConfiguration)serializer.Deserialize(reader);
 				}
 
-				// Lists with differing lengths count as a failed load, so the callers can index x
-				// with y, and level with kFactor, side by side.
+				// Lists with differing lengths, or a shape without its parameter list, count as a
+				// failed load, so the callers can index x with y, level with kFactor, and the
+				// shape's parameters.
 				string mismatch = config != null ? MismatchedLists(config) : null;
 				if (config != null && mismatch == null)
 				{
@@ -587,6 +587,10 @@ namespace ChannelProfileConfig
 			if ((config.level?.Length ?? 0) != (config.kFactor?.Length ?? 0))
 			{
 				return "The level and k-factor lists have different lengths.";
+			}
+			if (config.shapeNumber != 0 && config.shapeParams == null)
+			{
+				return "The shape parameter list is missing.";
 			}
 			return null;
 		}
