@@ -19,8 +19,7 @@ namespace ChannelProfileConfig
         private static MessageBoxWindow _messageBox;
         private static MainWindow mw = (MainWindow)Application.Current.MainWindow;
         /// <summary>
-        /// Static, so the result of the previous box stays until a button sets a new one. A box
-        /// closed by any other route returns that stale value.
+        /// Static; reset to None for each box, so a box closed without a button returns None.
         /// </summary>
         private static MessageBoxResult _result = MessageBoxResult.No;
         private static int _selectedIndex = 0;
@@ -192,9 +191,13 @@ namespace ChannelProfileConfig
             // The main window is blurred while the modal box is open. Button_Click clears the blur
             // again.
             mw.Effect = new BlurEffect();
-            // Blocks until a button closes the window, so _result is already set when this
-            // returns.
+            _result = MessageBoxResult.None;
+            // Blocks until the window closes, so a clicked button has set _result when this
+            // returns. A box closed by its close button or Alt+F4 skips Button_Click, so the box
+            // is released and the blur cleared here as well.
             _messageBox.ShowDialog();
+            _messageBox = null;
+            mw.Effect = null;
 
             return _result;
         }
@@ -356,8 +359,6 @@ namespace ChannelProfileConfig
             this.Close();
             mw.Effect = null;
             mw.Activate();
-            // Cleared only here, so a box closed without a button click keeps blocking later Show
-            // calls.
             _messageBox = null;
         }
 
