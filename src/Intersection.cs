@@ -91,13 +91,11 @@ namespace ChannelProfileConfig
             double b = 3 * p0Y - 6 * p1Y + 3 * p2Y;
             double c = -3 * p0Y + 3 * p1Y;
             double d = p0Y - level;
-            b = b / a;
-            c = c / a;
             // Dividing b, c and d by a turns a·t³+b·t²+c·t+d into monic form; RealRoots takes its
             // coefficients lowest power first (constant, linear, quadratic). When a is zero, as
             // for a symmetric curve whose control Y values make the cubic term cancel, the
-            // divisions give infinity or NaN and no root survives.
-            var result = Cubic.RealRoots(d / a, c, b);
+            // lower-degree equation is solved instead.
+            var result = a != 0 ? Cubic.RealRoots(d / a, c / a, b / a) : QuadraticRealRoots(b, c, d);
             double t = 0;
             // Only a root strictly inside (0,1) lies on the drawn segment; the first such root
             // wins, so with several crossings the one found first is used. Roots of exactly 0 or 1
@@ -138,6 +136,20 @@ namespace ChannelProfileConfig
             middlePoint = new Point();
             middlePoint.X = xMiddle;
             middlePoint.Y = yMiddle;
+        }
+
+        /// <summary>
+        /// Real roots of b·t² + c·t + d = 0 in the form RealRoots gives, for a curve whose cubic
+        /// term is zero; a missing root is NaN, and b = 0 leaves the linear root.
+        /// </summary>
+        private static (double, double, double) QuadraticRealRoots(double b, double c, double d)
+        {
+            if (b == 0)
+            {
+                return (-d / c, double.NaN, double.NaN);
+            }
+            double root = Math.Sqrt(c * c - 4 * b * d);
+            return ((-c + root) / (2 * b), (-c - root) / (2 * b), double.NaN);
         }
 
         /// <summary>
@@ -242,10 +254,9 @@ namespace ChannelProfileConfig
                     if (SinglePoint)
                     {
                         Pen myPen = new Pen(System.Windows.Media.Brushes.White, 2);
-                        // RenderedGeometry is only filled after layout, so a polygon added moments
-                        // ago may still give an empty geometry here, and the exclusion then
-                        // removes nothing.
-                        PathGeometry widened = poly2.RenderedGeometry.GetWidenedPathGeometry(myPen);
+                        // The geometry is built from the points, because the polygon's
+                        // RenderedGeometry stays empty until layout.
+                        PathGeometry widened = new PathGeometry(new[] { new PathFigure(pp0, new[] { new PolyLineSegment(new[] { pp1, pp2 }, true) }, true) }).GetWidenedPathGeometry(myPen);
                         CombinedGeometry combinedGeometry = new CombinedGeometry(GeometryCombineMode.Exclude, geometry, widened);
                         Path cutedArea = new Path();
                         cutedArea.Data = combinedGeometry;
@@ -511,9 +522,10 @@ namespace ChannelProfileConfig
                     poly3.StrokeThickness = 0.5;
                     canvasProfileLine.Children.Add(poly3);
 
-                    Pen myPen = new Pen(System.Windows.Media.Brushes.Transparent, 0);
-                    PathGeometry widened = poly3.RenderedGeometry.GetWidenedPathGeometry(myPen);
-                    CombinedGeometry combinedGeometry = new CombinedGeometry(GeometryCombineMode.Exclude, geometry, widened);
+                    // The triangle itself is cut out, built from its points, because the polygon's
+                    // RenderedGeometry stays empty until layout.
+                    PathGeometry triangle = new PathGeometry(new[] { new PathFigure(pc30, new[] { new PolyLineSegment(new[] { pc31, pc32 }, true) }, true) });
+                    CombinedGeometry combinedGeometry = new CombinedGeometry(GeometryCombineMode.Exclude, geometry, triangle);
                     Path cutedArea = new Path();
                     cutedArea.Data = combinedGeometry;
                     cutedArea.Fill = toFillColor;
@@ -567,7 +579,7 @@ namespace ChannelProfileConfig
         /// <summary>
         /// Adds up the areas of the visible Polygon children, converted to world units. Three-point
         /// polygons are taken as right triangles with one vertical leg, and any other count as
-        /// axis-aligned rectangles from points 0 to 2. Paths such as the curved clips are not
+        /// axis-aligned rectangles with opposite corners at points 0 and 2. Paths such as the curved clips are not
         /// counted. Polygons with fewer than three points would throw.
         /// </summary>
         public static void CalculateIntersectionArea(Canvas canvas, Point minPoint, Point maxPoint, out double intersectionArea)
@@ -595,16 +607,17 @@ namespace ChannelProfileConfig
                         }
                         else
                         {
+                            // The vertical leg runs to point 2 from point 0 or from point 1.
                             width = Math.Abs(pointeCollection[0].X - pointeCollection[1].X);
-                            height = Math.Abs(pointeCollection[0].Y - pointeCollection[2].Y);
+                            height = Math.Abs((pointeCollection[0].X == pointeCollection[2].X ? pointeCollection[0].Y : pointeCollection[1].Y) - pointeCollection[2].Y);
                         }
                         triShapeArea = (width * height) / 2;
                     }
                     else
                     {
 
-                        width = Math.Abs(pointeCollection[1].X - pointeCollection[0].X);
-                        height = Math.Abs(pointeCollection[1].Y - pointeCollection[2].Y);
+                        width = Math.Abs(pointeCollection[2].X - pointeCollection[0].X);
+                        height = Math.Abs(pointeCollection[0].Y - pointeCollection[2].Y);
                         triShapeArea = (width * height);
                     }
                     intersectionArea = intersectionArea + triShapeArea;
@@ -692,9 +705,7 @@ namespace ChannelProfileConfig
             double b = 3 * p0X - 6 * p1X + 3 * p2X;
             double c = -3 * p0X + 3 * p1X;
             double d = p0X - xOffset;
-            b = b / a;
-            c = c / a;
-            var result = Cubic.RealRoots(d / a, c, b);
+            var result = a != 0 ? Cubic.RealRoots(d / a, c / a, b / a) : QuadraticRealRoots(b, c, d);
             double t = 0;
             if (result.Item1 < 1 && result.Item1 > 0)
             {
@@ -729,7 +740,8 @@ namespace ChannelProfileConfig
         /// Gives the wetted area of a circle of radius R whose bottom is at 0, for a water depth of
         /// level. d1 and d2 come from x² − 2Rx + (R − level)² = 0, so they are R ± √(2R·level −
         /// level²): the chord ends with the circle's centre at x = R. A depth outside 0..2R gives
-        /// NaN roots, and then no segment is subtracted, so the area is the full circle.
+        /// NaN roots and no segment, so the area is 0 below the bottom and the full circle above
+        /// the top.
         /// </summary>
         public static void CircleAndLineIntersection(double R, double level, Canvas canvas, double xLow, double xHigh, double yLow, double yHigh, bool drawLevelLine, out double Area)
         {
@@ -762,15 +774,15 @@ namespace ChannelProfileConfig
                 double chord = Math.Abs(d1 - d2);
                 double height = Math.Abs(R - level);
                 double triArea = height * chord / 2;
-                // fi is half the central angle in degrees. Atan is measured from the centre, so
-                // this matches the segment above the chord only when the level is below R.
+                // fi is half the central angle in degrees of the smaller segment, the one on the
+                // far side of the chord from the centre: the water below R, the dry part above.
                 // Example: R = 1, level = 1 gives chord 2 and height 0, so fi = 90, the sector is
                 // half the circle and the area is π/2.
                 double fi = Math.Atan(chord / (2 * height)) * 180 / Math.PI;
                 straightArea = R * R * Math.PI * 2 * fi / 360 - triArea;
             }
 
-            Area = circleArea - straightArea;
+            Area = level < R ? straightArea : circleArea - straightArea;
             // At a depth of zero both roots equal R, so the area is forced to 0 when level also
             // equals yLow.
             if (d1 == d2 && level == yLow)
@@ -816,9 +828,9 @@ namespace ChannelProfileConfig
 
         /// <summary>
         /// The curved bottom holds up to height h2. Above it a rectangle of width d2 and two side
-        /// triangles of base (d1 − d2)/2 and height h1 are added. The triangles are counted in full
-        /// once the level passes h2, whatever the level. Example: d1 = 4, d2 = 2, h1 = 1 give
-        /// triangles of 0.5 each.
+        /// triangles of base (d1 − d2)/2 and height h1 are added, each widening from h2, so up to
+        /// h2 + h1 only their part below the level counts. Example: d1 = 4, d2 = 2, h1 = 1 give
+        /// triangles of 0.5 each at h2 + h1.
         /// </summary>
         public static void CombinedGeometryArea(double R, double level, double h1, double h2, double d1, double d2, double x1, double x2, Canvas canvas, double xLow, double xHigh, double yLow, double yHigh, out double Area)
         {
@@ -831,7 +843,9 @@ namespace ChannelProfileConfig
                 double circleArea;
                 CircleAndLineIntersection(R, h2, canvas, xLow, xHigh, yLow, yHigh, false, out circleArea);
                 double rectangleArea = (level - h2) * d2;
-                double triangleArea = (d1 / 2 - d2 / 2) * h1 / 2;
+                // Below h2 + h1 the wet part of each triangle is a similar one, scaled by share.
+                double share = level - h2 < h1 ? (level - h2) / h1 : 1;
+                double triangleArea = (d1 / 2 - d2 / 2) * h1 / 2 * share * share;
                 Area = circleArea + rectangleArea + 2 * triangleArea;
             }
         }
