@@ -30,9 +30,6 @@ namespace ChannelProfileConfig
 			// returns true when user selects a file and clicks open
 			if (openFileDialog.ShowDialog() == true)
 			{
-				// empty all rows in the table
-				profilePage.EmptyTable(profilePage.stackpanel_coordinates);
-
 				//get file name
 				string fileName = System.IO.Path.GetFileName(openFileDialog.FileName);
 
@@ -63,9 +60,12 @@ namespace ChannelProfileConfig
                     return null;
                 }
 
+				// empty all rows in the table, once the file has been read
+				profilePage.EmptyTable(profilePage.stackpanel_coordinates);
+
 			    // The delimiter is chosen from the first line only; if it contains none of ";",
-			    // tab, "|" or "#", comma is assumed, and an empty file makes this index throw.
-			    string delimiter = GetDelimiter(csvStrings[0]);
+			    // tab, "|" or "#", or the file is empty, comma is assumed.
+			    string delimiter = GetDelimiter(csvStrings.Length > 0 ? csvStrings[0] : "");
 
 				// init arrays for x and y values
 				double[] xValueArray = new double[csvStrings.Length];
@@ -126,13 +126,15 @@ namespace ChannelProfileConfig
 					double NORMALIZE_VALUE = 1000.0f;
 					int size = points.Count;
 
+					double tolerance = maximumDistance / NORMALIZE_VALUE;
 					while (size > MaxPoints)
 					{
-						// The tolerance stays fixed at a thousandth of that largest distance, e.g.
-						// 0.05 for a largest distance of 50, and each pass simplifies the already
-						// reduced points again.
-						points = DouglasPeucker.douglasPeucker(points, (maximumDistance / NORMALIZE_VALUE));
+						// The tolerance starts at a thousandth of that largest distance, e.g. 0.05
+						// for a largest distance of 50, and doubles each pass; each pass simplifies
+						// the already reduced points again.
+						points = DouglasPeucker.douglasPeucker(points, tolerance);
 						size = points.Count;
+						tolerance = tolerance * 2.0;
 					}
 					//end Douglas-Peucker Algo
 					double[] xValueArray2 = new double[points.Count];
