@@ -84,15 +84,15 @@ namespace ChannelProfileConfig
             return y;
         }
         /// <summary>
-        /// Hides elements rather than removing them, so the Children count only grows across
-        /// redraws. Point markers are always hidden. Polygons, lines and water-fill paths are
-        /// hidden only when clearIntersections is set. The cast to FrameworkElement assumes every
+        /// Removes elements, going backwards so the indices still to visit stay in place. Point
+        /// markers are always removed. Polygons, lines and water-fill paths are removed only when
+        /// clearIntersections is set. The cast to FrameworkElement assumes every
         /// child of the canvas is one.
         /// </summary>
         public void ClearCanvas(System.Windows.Controls.Canvas canvas, bool clearIntersections)
         {
             int nCanvas = canvas.Children.Count;
-            for (int i = 0; i < nCanvas; i++)
+            for (int i = nCanvas - 1; i >= 0; i--)
             {
                 FrameworkElement frameworkElement = (FrameworkElement)(canvas.Children[i]);
                 // EllipseGeometry and CombinedGeometry are not FrameworkElements, so in practice
@@ -101,14 +101,14 @@ namespace ChannelProfileConfig
                     frameworkElement.GetType() == typeof(EllipseGeometry) ||
                     frameworkElement.GetType() == typeof(CombinedGeometry))
                 {
-                    frameworkElement.Visibility = Visibility.Hidden;
+                    canvas.Children.RemoveAt(i);
                 }
                 if (clearIntersections)
                 {
                     if (frameworkElement.GetType() == typeof(Polygon) ||
                         frameworkElement.GetType() == typeof(Line))
                     {
-                        frameworkElement.Visibility = Visibility.Hidden;
+                        canvas.Children.RemoveAt(i);
                     }
                     else if (frameworkElement.GetType() == typeof(Path) ||
                         (frameworkElement.GetType() == typeof(Path)))
@@ -121,7 +121,7 @@ namespace ChannelProfileConfig
                             path.Fill == System.Windows.Media.Brushes.Transparent ||
                             path.Fill == System.Windows.Media.Brushes.SkyBlue)
                         {
-                            path.Visibility = Visibility.Hidden;
+                            canvas.Children.RemoveAt(i);
                         }
                     }
                 }
@@ -429,8 +429,11 @@ namespace ChannelProfileConfig
         {    
             ClearCanvas(ChannelProfilePage.canvas_profileLine, true);
             ChannelProfilePage.path_profileLine.Data = null;
-            // The clamp uses the yLow/yHigh left by the previous draw, because they are reset only
-            // further below. The clamped level is then not used for drawing in this method.
+            ChannelProfilePage.xLow = 0;
+            ChannelProfilePage.yLow = 0;
+            ChannelProfilePage.yHigh = h;
+            // The clamp uses this shape's range. The clamped level is then not used for drawing in
+            // this method.
             if (level < ChannelProfilePage.yLow)
             {
                 level = ChannelProfilePage.yLow;
@@ -451,9 +454,6 @@ namespace ChannelProfileConfig
             Point top2 = new Point();
             Point rightTop = new Point();
 
-            ChannelProfilePage.xLow = 0;
-            ChannelProfilePage.yLow = 0;
-
             // With d1 = 4, d2 = 2 and h = 3, the points are (0,3), (1,0), (3,0) and (4,3), and
             // xHigh = 4.
             if (d1 >= d2)
@@ -468,7 +468,6 @@ namespace ChannelProfileConfig
                 rightTop.Y = h;
 
                 ChannelProfilePage.xHigh = d1;
-                ChannelProfilePage.yHigh = h;
             }
             else
             {
@@ -482,7 +481,6 @@ namespace ChannelProfileConfig
                 rightTop.Y = h;
 
                 ChannelProfilePage.xHigh = d2;
-                ChannelProfilePage.yHigh = h;
             }
 
             SetXAxis(ChannelProfilePage.xLow, ChannelProfilePage.xHigh, System.Windows.Media.Brushes.White);
@@ -991,9 +989,9 @@ namespace ChannelProfileConfig
 
                     pathGeometry.Figures.Add(pathFigure);
 
-                    // Every segment reads four fixed indices, which needs at least 4 points. The
-                    // result is overwritten at the end of the method by the plain geometry.
-                    if (pointsNotSorted)
+                    // Every segment reads four fixed indices, so a profile of fewer than 4 points
+                    // keeps the plain geometry.
+                    if (pointsNotSorted && pointCollection.Count >= 4)
                     {
                         System.Windows.Point m1 = pointCollection[0];
                         System.Windows.Point m2 = pointCollection[1];
@@ -1033,7 +1031,7 @@ namespace ChannelProfileConfig
                 }
             }
             
-            ChannelProfilePage.path_profileLine.Data = pathGeometry;
+            ChannelProfilePage.path_profileLine.Data ??= pathGeometry;
 
             if (CheckIfOffsetFilled() && CheckxMin(ChannelProfilePage.xLow) && 
                 DrawSensor(ChannelProfilePage.xLow, ChannelProfilePage.xHigh, left,
