@@ -1551,11 +1551,11 @@ namespace ChannelProfileConfig
             }
 
             // Bitmap allocation
-            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(cellWidth * xMesh.Length + cellWidth + 1, cellHeight * yMesh.Length + cellHeight + 1);
+            using System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(cellWidth * xMesh.Length + cellWidth + 1, cellHeight * yMesh.Length + cellHeight + 1);
 
             using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap))
             {
-                System.Drawing.SolidBrush backgroundBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(255, 19, 37, 67));
+                using System.Drawing.SolidBrush backgroundBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(255, 19, 37, 67));
                 g.FillRectangle(backgroundBrush, 0, 0, bitmap.Width, bitmap.Height);
             }
 
@@ -1872,9 +1872,8 @@ namespace ChannelProfileConfig
                 }
                 else
                 {
-                    // The end index is exclusive, so the column nearest the right edge is left out
-                    // of the beam average.
-                    for (int j = startIndex; j < endIndex; j++)
+                    // Both edge columns are part of the beam average.
+                    for (int j = startIndex; j <= endIndex; j++)
                     {
                         averageVelocityAngle += velocity[j * yMesh.Length + closestRow];
 

@@ -1254,10 +1254,10 @@ namespace ChannelProfileConfig
             // the names are swapped relative to the axes. The extra stepY+1 and stepX+1 pixels
             // leave room because row j is drawn starting at (yMesh.Length - j) * stepX, which for
             // j = 0 begins one full row below the last mesh row.
-            Bitmap bmp = new Bitmap((stepY * xMesh.Length) + stepY + 1, (stepX * yMesh.Length) + stepX + 1);
+            using Bitmap bmp = new Bitmap((stepY * xMesh.Length) + stepY + 1, (stepX * yMesh.Length) + stepX + 1);
             using (Graphics gB = Graphics.FromImage(bmp))
             {
-                System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(255, 19, 37, 67));
+                using System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(255, 19, 37, 67));
                 gB.FillRectangle(brush, 0, 0, bmp.Width, bmp.Height);
             }
 
@@ -1547,9 +1547,9 @@ namespace ChannelProfileConfig
                             }
                             else
                             {
-                                // The window sum stops before w5pIndex, so the right edge column
-                                // is excluded from the window mean.
-                                for (int j = w5Index; j < w5pIndex; j++)
+                                // The window sum runs from the left edge column to the right
+                                // edge column, both included.
+                                for (int j = w5Index; j <= w5pIndex; j++)
                                 {
                                     velWidth = velWidth + velocity[j * yMesh.Length + index];
                                     velChannel++;
