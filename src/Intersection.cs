@@ -579,8 +579,8 @@ namespace ChannelProfileConfig
         /// <summary>
         /// Adds up the areas of the visible Polygon children, converted to world units. Three-point
         /// polygons are taken as right triangles with one vertical leg, and any other count as
-        /// axis-aligned rectangles with opposite corners at points 0 and 2. Paths such as the curved clips are not
-        /// counted. Polygons with fewer than three points would throw.
+        /// axis-aligned rectangles with opposite corners at points 0 and 2. Paths such as the
+        /// curved clips are not counted. Polygons with fewer than three points would throw.
         /// </summary>
         public static void CalculateIntersectionArea(Canvas canvas, Point minPoint, Point maxPoint, out double intersectionArea)
         {

@@ -193,8 +193,8 @@ namespace ChannelProfileConfig
             mw.Effect = new BlurEffect();
             _result = MessageBoxResult.None;
             // Blocks until the window closes, so a clicked button has set _result when this
-            // returns. A box closed by its close button or Alt+F4 skips Button_Click, so the box
-            // is released and the blur cleared here as well.
+            // returns. The box is released here, however it was closed, and the blur is cleared
+            // as well for a box closed by its close button or Alt+F4, which skips Button_Click.
             _messageBox.ShowDialog();
             _messageBox = null;
             mw.Effect = null;
@@ -359,7 +359,6 @@ namespace ChannelProfileConfig
             this.Close();
             mw.Effect = null;
             mw.Activate();
-            _messageBox = null;
         }
 
         private void SetImage(string imageName)
