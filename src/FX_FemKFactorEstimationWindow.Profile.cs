@@ -95,8 +95,8 @@ namespace ChannelProfileConfig
         {
             profile = null;
             error = "";
-            double num = UnitScale(unit);
-            if (num == 0.0)
+            double scale = UnitScale(unit);
+            if (scale == 0.0)
             {
                 error = "Unsupported length unit.";
                 return false;
@@ -105,10 +105,10 @@ namespace ChannelProfileConfig
             {
                 Family = family,
                 Shape = channelProfile.shapeNumber,
-                SensorX = xOffset * num,
-                SensorY = yOffset * num,
+                SensorX = xOffset * scale,
+                SensorY = yOffset * scale,
                 HasSludge = channelProfile.hasSludge,
-                Sludge = channelProfile.sludgeDepth * num
+                Sludge = channelProfile.sludgeDepth * scale
             };
             if (femProfile.Shape == 0)
             {
@@ -117,34 +117,34 @@ namespace ChannelProfileConfig
                     error = "Warning: k-factors cannot be estimated before the channel geometry is defined!";
                     return false;
                 }
-                List<FemPoint> list = new List<FemPoint>();
+                List<FemPoint> points = new List<FemPoint>();
                 for (int i = 0; i < channelProfile.xCoordinates.Length; i++)
                 {
-                    list.Add(new FemPoint(channelProfile.xCoordinates[i] * num, channelProfile.yCoordinates[i] * num));
+                    points.Add(new FemPoint(channelProfile.xCoordinates[i] * scale, channelProfile.yCoordinates[i] * scale));
                 }
                 // Drops a closing point that repeats the first one, so the polygon is open before
                 // the ends are levelled.
-                if (list.Count > 1 && list[0].X == list[list.Count - 1].X && list[0].Y == list[list.Count - 1].Y)
+                if (points.Count > 1 && points[0].X == points[points.Count - 1].X && points[0].Y == points[points.Count - 1].Y)
                 {
-                    list.RemoveAt(list.Count - 1);
+                    points.RemoveAt(points.Count - 1);
                 }
                 // Raises the lower end to the height of the higher end with a vertical wall.
                 // Example: first (0, 1), last (5, 2) puts (0, 2) in front, so both banks end at y
                 // = 2.
-                if (list.Count > 1)
+                if (points.Count > 1)
                 {
-                    FemPoint first = list[0];
-                    FemPoint last = list[list.Count - 1];
+                    FemPoint first = points[0];
+                    FemPoint last = points[points.Count - 1];
                     if (first.Y < last.Y)
                     {
-                        list.Insert(0, new FemPoint(first.X, last.Y));
+                        points.Insert(0, new FemPoint(first.X, last.Y));
                     }
                     else if (last.Y < first.Y)
                     {
-                        list.Add(new FemPoint(last.X, first.Y));
+                        points.Add(new FemPoint(last.X, first.Y));
                     }
                 }
-                femProfile.Coordinates = list.ToArray();
+                femProfile.Coordinates = points.ToArray();
             }
             else
             {
@@ -153,15 +153,15 @@ namespace ChannelProfileConfig
                     error = "Warning: k-factors cannot be estimated before the channel geometry is defined!";
                     return false;
                 }
-                List<double> list2 = channelProfile.parameters.Select((double v) => v * num).ToList();
+                List<double> parameters = channelProfile.parameters.Select(v => v * scale).ToList();
                 // For the "FX" family, shapes 3 and up take one more parameter than the "WL"
                 // count; when only the "WL" count is given, the first value is repeated to fill
                 // it.
-                if (family == "FX" && femProfile.Shape >= 3 && list2.Count == FemGeometry.ParameterCount(femProfile.Shape, "WL"))
+                if (family == "FX" && femProfile.Shape >= 3 && parameters.Count == FemGeometry.ParameterCount(femProfile.Shape, "WL"))
                 {
-                    list2.Add(list2[0]);
+                    parameters.Add(parameters[0]);
                 }
-                femProfile.Parameters = list2.ToArray();
+                femProfile.Parameters = parameters.ToArray();
             }
             profile = femProfile;
             return true;

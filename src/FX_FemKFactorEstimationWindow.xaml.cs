@@ -78,7 +78,7 @@ namespace ChannelProfileConfig
             Scale = UnitScale(unit);
             // Split on '#' with empty entries dropped, so the table becomes one colour per entry,
             // lowest speed first.
-            gradient = brushes.Split(new char[1] { '#' }, StringSplitOptions.RemoveEmptyEntries).Select((string c) => (Color)ColorConverter.ConvertFromString("#" + c)).ToArray();
+            gradient = brushes.Split(new[] { '#' }, StringSplitOptions.RemoveEmptyEntries).Select(c => (Color)ColorConverter.ConvertFromString("#" + c)).ToArray();
             LinearGradientBrush linearGradientBrush = new LinearGradientBrush
             {
                 StartPoint = new Point(0.0, 1.0),
@@ -88,7 +88,7 @@ namespace ChannelProfileConfig
             {
                 // Stop i sits at i/(n-1), so the first colour is at the bottom (offset 0) and the
                 // last at the top (offset 1), matching StartPoint (0,1) to EndPoint (0,0).
-                linearGradientBrush.GradientStops.Add(new GradientStop(gradient[i], (double)i / (double)(gradient.Length - 1)));
+                linearGradientBrush.GradientStops.Add(new GradientStop(gradient[i], (double)i / (gradient.Length - 1)));
             }
             border_legend.Background = linearGradientBrush;
             textblock_levels.Text = "Level [" + Unit + "]";
@@ -161,11 +161,11 @@ namespace ChannelProfileConfig
         {
             // Levels are added in reverse order, so the highest level is the top row and the first
             // one selected.
-            for (int num = result.Hydraulics.Count - 1; num >= 0; num--)
+            for (int i = result.Hydraulics.Count - 1; i >= 0; i--)
             {
                 ResultRow row = new ResultRow
                 {
-                    Hydraulic = result.Hydraulics[num],
+                    Hydraulic = result.Hydraulics[i],
                     Panel = new StackPanel
                     {
                         Orientation = Orientation.Horizontal,
@@ -174,21 +174,21 @@ namespace ChannelProfileConfig
                     }
                 };
                 HydraulicLevel hydraulicLevel = row.Hydraulic;
-                string text = mw.formatLevelStringForChannelProfile(hydraulicLevel.Level / Scale, Unit);
-                row.Panel.Children.Add(Cell(text, null));
+                string levelText = mw.formatLevelStringForChannelProfile(hydraulicLevel.Level / Scale, Unit);
+                row.Panel.Children.Add(Cell(levelText, null));
                 row.Panel.Children.Add(Cell(FormatKFactor(hydraulicLevel.KFactor), null));
                 // An interpolated level has no mesh of its own, so its refinement figures come
                 // from the nearest solved level above it, or from itself if there is none. In
                 // debug mode its own values are shown.
                 HydraulicLevel refLevel = ((hydraulicLevel.Interpolated && !MainWindow.ZalririxDebug) ? (SolvedLevelAbove(hydraulicLevel) ?? hydraulicLevel) : hydraulicLevel);
-                string text2 = ((result.RefinementChecked && !double.IsNaN(refLevel.RefinementChange)) ? (refLevel.RefinementChange * 100.0).ToString("0.0") + " %" : "–");
+                string refinementText = ((result.RefinementChecked && !double.IsNaN(refLevel.RefinementChange)) ? (refLevel.RefinementChange * 100.0).ToString("0.0") + " %" : "–");
                 // A refinement change above 0.05 (more than 5 %) is highlighted.
-                Border border = Cell(text2, (refLevel.RefinementChange > 0.05) ? RefinementWarningBrush : null);
+                Border border = Cell(refinementText, (refLevel.RefinementChange > 0.05) ? RefinementWarningBrush : null);
                 if (refLevel.BaseMeshError != null)
                 {
                     // The level is written again only when the figures come from a different level
                     // than the row's own.
-                    border.ToolTip = BaseMeshFailureTooltip(object.ReferenceEquals(refLevel, hydraulicLevel) ? text : FX_ChannelProfilePage_ViewModel.FormatAxisValue(refLevel.Level / Scale, Unit), Unit, refLevel.BaseMeshError);
+                    border.ToolTip = BaseMeshFailureTooltip(ReferenceEquals(refLevel, hydraulicLevel) ? levelText : FX_ChannelProfilePage_ViewModel.FormatAxisValue(refLevel.Level / Scale, Unit), Unit, refLevel.BaseMeshError);
                     ToolTipService.SetInitialShowDelay(border, 300);
                     ToolTipService.SetShowDuration(border, 60000);
                 }
@@ -197,7 +197,7 @@ namespace ChannelProfileConfig
                 {
                     Width = 75.0,
                     Content = "Delete",
-                    Style = base.Resources["myButton"] as Style
+                    Style = Resources["myButton"] as Style
                 };
                 button.Click += delegate
                 {
@@ -221,9 +221,9 @@ namespace ChannelProfileConfig
         /// </summary>
         public static string BaseMeshFailureTooltip(string level, string unit, string baseMeshError)
         {
-            int num = baseMeshError.IndexOf(". ");
-            string text = ((num >= 0) ? baseMeshError.Substring(0, num + 1) : baseMeshError);
-            return string.Format("No refinement - solved only on the refined mesh; the base mesh failed: Level {0} {1}: {2}", level, unit, text);
+            int sentenceEnd = baseMeshError.IndexOf(". ");
+            string firstSentence = ((sentenceEnd >= 0) ? baseMeshError.Substring(0, sentenceEnd + 1) : baseMeshError);
+            return string.Format("No refinement - solved only on the refined mesh; the base mesh failed: Level {0} {1}: {2}", level, unit, firstSentence);
         }
 
         /// <summary>
@@ -231,7 +231,7 @@ namespace ChannelProfileConfig
         /// </summary>
         private HydraulicLevel SolvedLevelAbove(HydraulicLevel h)
         {
-            return result.Hydraulics.Where((HydraulicLevel l) => !l.Interpolated && l.Heatmap != null && l.Level > h.Level).OrderBy((HydraulicLevel l) => l.Level).FirstOrDefault();
+            return result.Hydraulics.Where(l => !l.Interpolated && l.Heatmap != null && l.Level > h.Level).OrderBy(l => l.Level).FirstOrDefault();
         }
 
         private Border Cell(string text, Brush foreground)
@@ -239,7 +239,7 @@ namespace ChannelProfileConfig
             TextBlock textBlock = new TextBlock
             {
                 Text = text,
-                Style = base.Resources["myTextblock"] as Style
+                Style = Resources["myTextblock"] as Style
             };
             if (foreground != null)
             {
@@ -247,7 +247,7 @@ namespace ChannelProfileConfig
             }
             return new Border
             {
-                Style = base.Resources["myBorder"] as Style,
+                Style = Resources["myBorder"] as Style,
                 Child = textBlock
             };
         }
@@ -328,17 +328,17 @@ namespace ChannelProfileConfig
         /// </summary>
         private void SetHeatmapFrame()
         {
-            List<FemHeatmap> list = result.Hydraulics.Where((HydraulicLevel l) => l.Heatmap != null).Select((HydraulicLevel l) => l.Heatmap).ToList();
-            if (list.Count == 0)
+            List<FemHeatmap> heatmaps = result.Hydraulics.Where(l => l.Heatmap != null).Select(l => l.Heatmap).ToList();
+            if (heatmaps.Count == 0)
             {
                 return;
             }
             heatmapFrame = new FemRect
             {
-                MinX = list.Min((FemHeatmap m) => m.Left),
-                MaxX = list.Max((FemHeatmap m) => m.Right),
-                MinY = list.Min((FemHeatmap m) => m.Bottom),
-                MaxY = list.Max((FemHeatmap m) => m.Top)
+                MinX = heatmaps.Min(m => m.Left),
+                MaxX = heatmaps.Max(m => m.Right),
+                MinY = heatmaps.Min(m => m.Bottom),
+                MaxY = heatmaps.Max(m => m.Top)
             };
             // The longer side of the frame maps to 1000 canvas units. Example: a frame 4 m wide
             // and 2 m high gives a scale of 250 and a canvas of 1000 x 500.
@@ -366,32 +366,32 @@ namespace ChannelProfileConfig
         {
             // Four bytes per pixel (Bgra32), all zero by default, so NaN cells stay fully
             // transparent.
-            byte[] array = new byte[heatmap.Width * heatmap.Height * 4];
-            int num = 0;
+            byte[] pixels = new byte[heatmap.Width * heatmap.Height * 4];
+            int cutRows = 0;
             if (cutLevel < heatmap.Top)
             {
                 // Number of top pixel rows above the cut level, left transparent. Example: Top 2
                 // m, Bottom 0 m, 100 rows, cut at 1.5 m: 0.25 * 100 - 0.5 = 24.5, rounded up to 25
                 // rows.
-                num = Math.Max(0, (int)Math.Ceiling((heatmap.Top - cutLevel) / (heatmap.Top - heatmap.Bottom) * (double)heatmap.Height - 0.5));
+                cutRows = Math.Max(0, (int)Math.Ceiling((heatmap.Top - cutLevel) / (heatmap.Top - heatmap.Bottom) * heatmap.Height - 0.5));
             }
-            for (int i = num * heatmap.Width; i < heatmap.Values.Length; i++)
+            for (int i = cutRows * heatmap.Width; i < heatmap.Values.Length; i++)
             {
-                float num2 = heatmap.Values[i];
-                if (float.IsNaN(num2))
+                float value = heatmap.Values[i];
+                if (float.IsNaN(value))
                 {
                     continue;
                 }
                 // Values must lie in 0..1; they are scaled to the last gradient index and rounded,
                 // so 0 is the darkest colour and 1 the brightest.
-                Color color = gradient[(int)Math.Round(num2 * (float)(gradient.Length - 1))];
+                Color color = gradient[(int)Math.Round(value * (gradient.Length - 1))];
                 // Byte order is B, G, R, A to match PixelFormats.Bgra32.
-                array[4 * i] = color.B;
-                array[4 * i + 1] = color.G;
-                array[4 * i + 2] = color.R;
-                array[4 * i + 3] = 255;
+                pixels[4 * i] = color.B;
+                pixels[4 * i + 1] = color.G;
+                pixels[4 * i + 2] = color.R;
+                pixels[4 * i + 3] = 255;
             }
-            BitmapSource bitmapSource = BitmapSource.Create(heatmap.Width, heatmap.Height, 96.0, 96.0, PixelFormats.Bgra32, null, array, heatmap.Width * 4);
+            BitmapSource bitmapSource = BitmapSource.Create(heatmap.Width, heatmap.Height, 96.0, 96.0, PixelFormats.Bgra32, null, pixels, heatmap.Width * 4);
             // Freezing makes the bitmap read-only and lets it be shared across threads.
             bitmapSource.Freeze();
             return bitmapSource;
@@ -400,7 +400,7 @@ namespace ChannelProfileConfig
         private void button_accept_Clicked(object sender, RoutedEventArgs e)
         {
             // Values above 2 are capped when written back; the user is warned once before that.
-            if (rows.Any((ResultRow row) => row.Hydraulic.KFactor > 2.0))
+            if (rows.Any(row => row.Hydraulic.KFactor > MaxKFactor))
             {
                 // The window is disabled while the message box is open, and the blur on the main
                 // window is set again afterwards.
@@ -419,13 +419,13 @@ namespace ChannelProfileConfig
             FX_ChannelProfilePage.VM.KFactors.Clear();
             foreach (ResultRow row in rows)
             {
-                FX_ChannelProfilePage_KFactorRow_ViewModel fX_ChannelProfilePage_KFactorRow_ViewModel = new FX_ChannelProfilePage_KFactorRow_ViewModel(FX_ChannelProfilePage.VM);
-                fX_ChannelProfilePage_KFactorRow_ViewModel.Level = mw.formatLevelStringForChannelProfile(row.Hydraulic.Level / Scale, Unit);
+                FX_ChannelProfilePage_KFactorRow_ViewModel kFactorRow = new FX_ChannelProfilePage_KFactorRow_ViewModel(FX_ChannelProfilePage.VM);
+                kFactorRow.Level = mw.formatLevelStringForChannelProfile(row.Hydraulic.Level / Scale, Unit);
                 // The written k-factor is capped at 2 and formatted with three decimals, the same
                 // as in the table.
-                fX_ChannelProfilePage_KFactorRow_ViewModel.KFactor = FormatKFactor(Math.Min(row.Hydraulic.KFactor, 2.0));
-                FX_ChannelProfilePage.VM.KFactors.Add(fX_ChannelProfilePage_KFactorRow_ViewModel);
-                FX_ChannelProfilePage.VM.SetKfactor(fX_ChannelProfilePage_KFactorRow_ViewModel);
+                kFactorRow.KFactor = FormatKFactor(Math.Min(row.Hydraulic.KFactor, MaxKFactor));
+                FX_ChannelProfilePage.VM.KFactors.Add(kFactorRow);
+                FX_ChannelProfilePage.VM.SetKfactor(kFactorRow);
             }
             // The cloned roughness is handed back only on accept, so cancelling leaves the page's
             // roughness as it was.
@@ -435,18 +435,18 @@ namespace ChannelProfileConfig
 
         private void AcceptWL()
         {
-            double[] array = new double[rows.Count];
-            double[] array2 = new double[rows.Count];
+            double[] levels = new double[rows.Count];
+            double[] kFactors = new double[rows.Count];
             for (int i = 0; i < rows.Count; i++)
             {
                 // The level is sent as the formatted text parsed back to a number, so it matches
                 // the rounding shown in the table.
-                RegexFloatMatch.IsFloat(mw.formatLevelStringForChannelProfile(rows[i].Hydraulic.Level / Scale, Unit), out array[i]);
+                RegexFloatMatch.IsFloat(mw.formatLevelStringForChannelProfile(rows[i].Hydraulic.Level / Scale, Unit), out levels[i]);
                 // Capped at 2 and rounded to three decimals, matching FormatKFactor.
-                array2[i] = Math.Round(Math.Min(rows[i].Hydraulic.KFactor, 2.0), 3);
+                kFactors[i] = Math.Round(Math.Min(rows[i].Hydraulic.KFactor, MaxKFactor), 3);
             }
             ChannelProfilePage.EmptyTable(ChannelProfilePage.stackpanel_kFactor);
-            ChannelProfilePage.CreateAndFillTables((array, array2), ChannelProfilePage.stackpanel_kFactor);
+            ChannelProfilePage.CreateAndFillTables((levels, kFactors), ChannelProfilePage.stackpanel_kFactor);
             ChannelProfilePage.Roughness = Roughness;
             Close();
         }
