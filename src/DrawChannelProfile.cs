@@ -380,9 +380,9 @@ namespace ChannelProfileConfig
                     ChannelProfilePage.line_xOffset.Width = left;
                     // The dashed segment starts at the sensor centre and fills the rest of
                     // canvas_sensorXOffset.
-                    double leftt = ChannelProfilePage.line_xOffset.Width + ChannelProfilePage.canvas_sensor.Width / 2;
-                    Canvas.SetLeft(ChannelProfilePage.canvas_xOffsetDashed, leftt);
-                    ChannelProfilePage.canvas_xOffsetDashed.Width = ChannelProfilePage.canvas_sensorXOffset.Width - leftt;
+                    double dashedLeft = ChannelProfilePage.line_xOffset.Width + ChannelProfilePage.canvas_sensor.Width / 2;
+                    Canvas.SetLeft(ChannelProfilePage.canvas_xOffsetDashed, dashedLeft);
+                    ChannelProfilePage.canvas_xOffsetDashed.Width = ChannelProfilePage.canvas_sensorXOffset.Width - dashedLeft;
                     // line in a dashed canvas
                     ChannelProfilePage.line_xOffsetDashed.Width = ChannelProfilePage.canvas_xOffsetDashed.Width;
                     ChannelProfilePage.line_xOffsetDashed.X2 = ChannelProfilePage.canvas_xOffsetDashed.Width;
@@ -769,23 +769,23 @@ namespace ChannelProfileConfig
 
                 if (h2 < r && d1 < 2 * r && d2 < 2 * r)
                 {
-                    double minxx = 0;
+                    double leftmostX = 0;
                     if (x1 < x2)
                     {
-                        minxx = x1;
+                        leftmostX = x1;
                     }
                     else
                     {
-                        minxx = x2;
+                        leftmostX = x2;
                     }
-                    leftTop.X -= minxx;
-                    top1.X -= minxx;
-                    top2.X -= minxx;
-                    rightTop.X -= minxx;
-                    center.X -= minxx;
-                    x1 -= minxx;
-                    x2 -= minxx;
-                    ChannelProfilePage.xHigh -= 2 * minxx;
+                    leftTop.X -= leftmostX;
+                    top1.X -= leftmostX;
+                    top2.X -= leftmostX;
+                    rightTop.X -= leftmostX;
+                    center.X -= leftmostX;
+                    x1 -= leftmostX;
+                    x2 -= leftmostX;
+                    ChannelProfilePage.xHigh -= 2 * leftmostX;
                 }
 
                 SetXAxis(ChannelProfilePage.xLow, ChannelProfilePage.xHigh, System.Windows.Media.Brushes.White);
@@ -1541,9 +1541,9 @@ namespace ChannelProfileConfig
                     Canvas.SetLeft(ChannelProfilePage.canvas_sensor, left - ChannelProfilePage.canvas_sensor.Width / 2);
 
                     ChannelProfilePage.line_xOffset.Width = left;
-                    double leftt = ChannelProfilePage.line_xOffset.Width + ChannelProfilePage.canvas_sensor.Width / 2;
-                    Canvas.SetLeft(ChannelProfilePage.canvas_xOffsetDashed, leftt);
-                    ChannelProfilePage.canvas_xOffsetDashed.Width = ChannelProfilePage.canvas_sensorXOffset.Width - leftt;
+                    double dashedLeft = ChannelProfilePage.line_xOffset.Width + ChannelProfilePage.canvas_sensor.Width / 2;
+                    Canvas.SetLeft(ChannelProfilePage.canvas_xOffsetDashed, dashedLeft);
+                    ChannelProfilePage.canvas_xOffsetDashed.Width = ChannelProfilePage.canvas_sensorXOffset.Width - dashedLeft;
                     // line in a dashed canvas
                     ChannelProfilePage.line_xOffsetDashed.Width = ChannelProfilePage.canvas_xOffsetDashed.Width;
                     ChannelProfilePage.line_xOffsetDashed.X2 = ChannelProfilePage.canvas_xOffsetDashed.Width;

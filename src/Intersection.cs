@@ -154,7 +154,7 @@ namespace ChannelProfileConfig
 
         /// <summary>
         /// Shades the water below the level for one profile segment. segmentPoints holds at least
-        /// four points; extra points are read only when there are exactly six. A NaN p2.X marks a
+        /// four points; only the first four are read. A NaN p2.X marks a
         /// level with no crossing, and p2.Y then decides the case. Every shape is appended to
         /// canvasProfileLine.Children, so the caller must clear earlier shapes or they pile up.
         /// </summary>
@@ -165,14 +165,8 @@ namespace ChannelProfileConfig
             SolidColorBrush tlToColor = new SolidColorBrush(Color.FromArgb(255, 0, 200, 0));
             SolidColorBrush toFillColor = new SolidColorBrush(Color.FromArgb(255, 21, 38, 67));
             Point p0 = segmentPoints[0]; Point p1 = segmentPoints[1]; Point p2 = segmentPoints[2]; Point p3 = segmentPoints[3];
-            if (segmentPoints.Length == 6)
-            {
-                Point tlFrom = segmentPoints[4]; Point tlTo = segmentPoints[5];
-            }
 
             RectangleGeometry rg = new RectangleGeometry();
-            // Despite its name, containerHeight is read from the canvas width.
-            double containerHeight = canvasProfileLine.Width;
             double height;
             Polygon poly = new Polygon();
             System.Windows.Shapes.Line line = new System.Windows.Shapes.Line();
@@ -533,37 +527,34 @@ namespace ChannelProfileConfig
                     cutedArea.StrokeThickness = 0;
                     canvasProfileLine.Children.Add(cutedArea);
 
-                    // Despite their names, width and height1 hold the far X and Y coordinates;
-                    // c3width and c3height below turn them into extents, swapped by name but
-                    // passed to Rect in the right order.
-                    double X = 0; double Y = 0; double height1 = 0; double width = 0;
+                    double X = 0; double Y = 0; double yEnd = 0; double xEnd = 0;
                     if (p4.X < p6.X)
                     {
                         X = p4.X;
-                        width = p6.X;
+                        xEnd = p6.X;
                     }
                     else
                     {
                         X = p6.X;
-                        width = p4.X;
+                        xEnd = p4.X;
                     }
 
                     if (p4.Y < p6.Y)
                     {
                         Y = p4.Y;
-                        height1 = p6.Y;
+                        yEnd = p6.Y;
                     }
                     else
                     {
                         Y = p6.Y;
-                        height1 = p4.Y;
+                        yEnd = p4.Y;
                     }
 
-                    double c3width = Math.Abs(Y - height1);
-                    double c3height = Math.Abs(X - width);
+                    double rectHeight = Math.Abs(Y - yEnd);
+                    double rectWidth = Math.Abs(X - xEnd);
 
                     RectangleGeometry rg1 = new RectangleGeometry();
-                    rg1.Rect = new Rect(X, Y, c3height, c3width);
+                    rg1.Rect = new Rect(X, Y, rectWidth, rectHeight);
                     CombinedGeometry crg = new CombinedGeometry(GeometryCombineMode.Intersect, geometry, rg1);
                     Path s = new Path();
                     s.Data = crg;
@@ -585,8 +576,6 @@ namespace ChannelProfileConfig
         public static void CalculateIntersectionArea(Canvas canvas, Point minPoint, Point maxPoint, out double intersectionArea)
         {
             intersectionArea = 0;
-            double containerHeight = canvas.Width;
-            double containerWidth = canvas.Height;
 
             foreach (FrameworkElement objects in canvas.Children)
             {

@@ -25,9 +25,9 @@ namespace ChannelProfileConfig
             // The "FX" suffix selects the second set of text block names when isWL is false;
             // parameter i fills the block named with t(i+1), so for shape 2 in FX mode parameter 0
             // goes to "textblock_t1_shape2FX".
-            string lateritePostfixFileName = isWL ? "" : "FX";
+            string familySuffix = isWL ? "" : "FX";
             for (int i = 0; i < channelProfile.parameters.Length; i++) {
-                string textblockName = "textblock_t" + (i+1).ToString() + "_shape" + channelProfile.shapeNumber.ToString() + lateritePostfixFileName;
+                string textblockName = "textblock_t" + (i+1).ToString() + "_shape" + channelProfile.shapeNumber.ToString() + familySuffix;
                 int textblockValue = i;
                 shapeTextblocks.Add(textblockName, textblockValue);
             }
