@@ -331,7 +331,6 @@ namespace ChannelProfileConfig
 
 		private void combobox_material_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			_ = sender; _ = e;
 			// SelectionChanged can fire during InitializeComponent, before textbox_n exists.
 			if (textbox_n == null) return;
 			ComboBoxItem item = combobox_material.SelectedItem as ComboBoxItem;
@@ -348,7 +347,6 @@ namespace ChannelProfileConfig
 
 		private void hyperlink_reference_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
 		{
-			_ = sender;
 			try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true }); }
 			catch (Exception error) { Console.WriteLine("Opening " + e.Uri + " failed: " + error.Message); ShowMessage(string.Format("The browser could not be opened. Open this address in a browser:\n\n{0}", e.Uri.AbsoluteUri)); }
 			e.Handled = true;
@@ -384,11 +382,10 @@ namespace ChannelProfileConfig
 
 		private void canvas_profile_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
-			_ = sender;
 			Point p = e.GetPosition(canvas_profile);
-			// Presses more than 8 px outside the plot are ignored; those within 8 px still start a
+			// Presses more than SnapPixels outside the plot are ignored; those within it still start a
 			// drag and snap or clamp inside.
-			if (p.X < PlotLeft - 8 || p.X > PlotLeft + PlotWidth + 8)
+			if (p.X < PlotLeft - SnapPixels || p.X > PlotLeft + PlotWidth + SnapPixels)
 				return;
 			dragging = true;
 			dragStart = Snap(p.X);
@@ -398,7 +395,6 @@ namespace ChannelProfileConfig
 
 		private void canvas_profile_MouseMove(object sender, MouseEventArgs e)
 		{
-			_ = sender;
 			Point p = e.GetPosition(canvas_profile);
 			if (dragging)
 			{
@@ -411,7 +407,6 @@ namespace ChannelProfileConfig
 
 		private void canvas_profile_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
 		{
-			_ = sender;
 			if (!dragging)
 				return;
 			dragging = false;
@@ -434,13 +429,11 @@ namespace ChannelProfileConfig
 
 		private void canvas_profile_MouseLeave(object sender, MouseEventArgs e)
 		{
-			_ = sender; _ = e;
 			if (textblock_hover != null) textblock_hover.Text = "";
 		}
 
 		private void textbox_range_TextChanged(object sender, TextChangedEventArgs e)
 		{
-			_ = sender; _ = e;
 			// textblock_hover is null until the first Redraw, so this skips events raised while
 			// the constructor fills the boxes.
 			if (updatingTextboxes || textblock_hover == null) return;
@@ -457,7 +450,6 @@ namespace ChannelProfileConfig
 		// Default and sludge n update the plot live.
 		private void textbox_n_TextChanged(object sender, TextChangedEventArgs e)
 		{
-			_ = e;
 			if (textblock_hover == null) return;
 			// Invalid or out-of-range input leaves the stored n as it was and skips the redraw.
 			if (sender == textbox_defaultN && RegexFloatMatch.IsFloat(textbox_defaultN.Text, out double def) && ManningEstimator.ValidN(def))
@@ -478,7 +470,6 @@ namespace ChannelProfileConfig
 
 		private void button_apply_Clicked(object sender, RoutedEventArgs e)
 		{
-			_ = sender; _ = e;
 			if (!TryReadRange(out double from, out double to))
 				return;
 			if (!RegexFloatMatch.IsFloat(textbox_n.Text, out double n) || !ManningEstimator.ValidN(n))
@@ -492,7 +483,6 @@ namespace ChannelProfileConfig
 
 		private void button_ok_Clicked(object sender, RoutedEventArgs e)
 		{
-			_ = sender; _ = e;
 			// The sludge n is checked only while its box is visible, i.e. when the profile has
 			// sludge.
 			if (!RegexFloatMatch.IsFloat(textbox_defaultN.Text, out double def) || !ManningEstimator.ValidN(def) || textbox_sludgeN.Visibility == Visibility.Visible && (!RegexFloatMatch.IsFloat(textbox_sludgeN.Text, out double sludgeN) || !ManningEstimator.ValidN(sludgeN)))
@@ -504,7 +494,6 @@ namespace ChannelProfileConfig
 
 		private void button_cancel_Clicked(object sender, RoutedEventArgs e)
 		{
-			_ = sender; _ = e;
 			DialogResult = false;
 		}
 

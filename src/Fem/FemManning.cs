@@ -358,7 +358,7 @@ namespace ChannelProfileConfig.Fem
             };
             // The body force is g S per unit mass, which balances the wall shear in uniform flow.
             var solution = SparseFemSolver.Solve(mesh, nu, Gravity * o.EnergySlope, cancel, 6000, 1e-8);
-            if (solution.Cancelled) { error = "Cancelled"; return false; }
+            if (solution.Cancelled) { error = FemMesher.CancelledError; return false; }
             if (!string.IsNullOrEmpty(solution.Error)) { error = solution.Error; return false; }
             double uniform = SparseFemSolver.Integral(mesh, solution.Velocity) / mesh.Area;
             if (!IsFinite(uniform) || uniform <= 0) { error = "The FEM solution has no forward flow."; return false; }
@@ -381,7 +381,7 @@ namespace ChannelProfileConfig.Fem
             level0.Iterations = solution.Iterations; level0.Residual = solution.RelativeResidual;
             level0.Bounds = mesh.Bounds;
             if (renderImage) level0.Heatmap = Render(mesh, velocity, cancel);
-            if (cancel.IsCancellationRequested) { error = "Cancelled"; return false; }
+            if (cancel.IsCancellationRequested) { error = FemMesher.CancelledError; return false; }
             return true;
         }
 
