@@ -577,12 +577,12 @@ namespace ChannelProfileConfig
         {
             intersectionArea = 0;
 
-            foreach (FrameworkElement objects in canvas.Children)
+            foreach (FrameworkElement element in canvas.Children)
             {
                 // The exact type check skips subclasses of Polygon.
-                if (objects.GetType() == typeof(Polygon) && (System.Windows.Visibility)objects.Visibility == System.Windows.Visibility.Visible)
+                if (element.GetType() == typeof(Polygon) && element.Visibility == System.Windows.Visibility.Visible)
                 {
-                    Polygon polyArea = (Polygon)objects;
+                    Polygon polyArea = (Polygon)element;
                     double height; double width;
                     double triShapeArea = 0;
                     PointCollection pointeCollection = polyArea.Points;

@@ -147,7 +147,7 @@ namespace ChannelProfileConfig.Fem
                 try
                 {
                     if (cancel.IsCancellationRequested) return;
-                    bool baseSolved = SolveLevel(p, full, o, level, o.Nx, o.Ny, cancel, out var fine, out string baseError,
+                    bool baseSolved = SolveLevel(p, full, o, level, o.Nx, o.Ny, cancel, out var solved, out string baseError,
                         !o.CheckRefinement);
                     // Without a refinement check a base-mesh failure is final; with it the refined
                     // mesh still gets a chance.
@@ -160,28 +160,28 @@ namespace ChannelProfileConfig.Fem
                         if (!SolveLevel(p, full, o, level, 2 * o.Nx, 2 * o.Ny, cancel, out var refined, out string refinedError, renderImage: true)) { errors[i] = baseSolved ? "Refined mesh: " + refinedError : baseMeshError; return; }
                         // Relative change is measured against the refined k-factor and is NaN when
                         // there was no base result to compare.
-                        refined.RefinementChange = baseSolved ? Math.Abs(refined.KFactor - fine.KFactor) / refined.KFactor : double.NaN;
+                        refined.RefinementChange = baseSolved ? Math.Abs(refined.KFactor - solved.KFactor) / refined.KFactor : double.NaN;
                         refined.BaseMeshError = baseMeshError;
-                        fine = refined;
+                        solved = refined;
                     }
-                    levels[i] = fine;
+                    levels[i] = solved;
                 }
                 catch (Exception e) { errors[i] = "FEM calculation failed: " + e.Message; }
                 finally { if (progress != null) lock (progressLock) { completed++; if (!cancel.IsCancellationRequested) progress.Report(completed * 100 / o.Count); } }
             });
             if (cancel.IsCancellationRequested) { result.Cancelled = true; return result; }
-            var valid = new List<KeyValuePair<string, List<double>>>();
+            var skipped = new List<KeyValuePair<string, List<double>>>();
             // Unsolved levels are grouped by identical reason so each message is listed once with
             // all its heights.
             for (int i = 0; i < o.Count; i++) if (levels[i] == null)
             {
                 string reason = string.IsNullOrEmpty(errors[i]) ? "The level was not solved." : errors[i];
-                var group = valid.FirstOrDefault(g => g.Key == reason); if (group.Key == null) valid.Add(group = new KeyValuePair<string, List<double>>(reason, new List<double>()));
+                var group = skipped.FirstOrDefault(g => g.Key == reason); if (group.Key == null) skipped.Add(group = new KeyValuePair<string, List<double>>(reason, new List<double>()));
                 group.Value.Add(heights[i]);
             }
             string Format(KeyValuePair<string, List<double>> g) => string.Format("{0} {1} m: {2}", g.Value.Count == 1 ? "Level" : "Levels", string.Join(", ", g.Value.Select(h => h.ToString("G6"))), g.Key);
             // If every level failed, the whole estimate fails with the grouped reasons.
-            if (valid.Sum(g => g.Value.Count) == o.Count) return Fail(result, string.Join("\n", valid.Select(Format)));
+            if (skipped.Sum(g => g.Value.Count) == o.Count) return Fail(result, string.Join("\n", skipped.Select(Format)));
             bool largeRefinement = false, lowReynolds = false, rough = false; var ignored = new List<double>();
             foreach (var level in levels) if (level != null)
             {
@@ -217,10 +217,10 @@ namespace ChannelProfileConfig.Fem
             if (rough) warnings.Add("Large inferred roughness relative to depth; calibrate against site measurements.");
             result.Warning = string.Join(" ", warnings);
             var details = new List<string>();
-            if (valid.Count > 0)
+            if (skipped.Count > 0)
             {
-                details.Add(string.Format("Skipped {0} of {1} levels:", valid.Sum(g => g.Value.Count), o.Count));
-                details.AddRange(valid.Select(Format));
+                details.Add(string.Format("Skipped {0} of {1} levels:", skipped.Sum(g => g.Value.Count), o.Count));
+                details.AddRange(skipped.Select(Format));
             }
             if (ignored.Count > 0) details.Add(string.Format("Ignored isolated pools carrying less than {0:0.#%} of the flow at {1} {2} m.", MinPoolShare, ignored.Count == 1 ? "level" : "levels", string.Join(", ", ignored.Select(h => h.ToString("G6")))));
             if (interpolated.Count > 0) details.Add(string.Format("K-factors interpolated between the neighbouring levels at {0} {1} m.", interpolated.Count == 1 ? "level" : "levels", string.Join(", ", interpolated.Select(h => h.ToString("G6")))));
