@@ -31,9 +31,9 @@ namespace ChannelProfileConfig
         private ManningRoughness femRoughness = null!;
 
         /// <summary>Last chosen estimation method (1 = Standard).</summary>
-        private static int lastMethodIndex = 0;
         private const int FemMethodIndex = 0;
         private const int LegacyMethodIndex = 1;
+        private static int lastMethodIndex = FemMethodIndex;
 
         // Last FEM inputs so reopening this dialog keeps the user's choices.
         private static string lastFemSlope = "0.001", lastFemLevels = "20", lastFemMeshX = "64", lastFemMeshY = "48";
@@ -134,9 +134,8 @@ namespace ChannelProfileConfig
 
         private void InitFemInputs()
         {
-            string unit = Unit;
-            textblock_femMinLevel.Text = "Minimum level [" + unit + "]:";
-            textblock_femMaxLevel.Text = "Maximum level [" + unit + "]:";
+            textblock_femMinLevel.Text = "Minimum level [" + Unit + "]:";
+            textblock_femMaxLevel.Text = "Maximum level [" + Unit + "]:";
             ShowFemRoughness();
 
             textbox_femSlope.Text = lastFemSlope;
@@ -146,26 +145,26 @@ namespace ChannelProfileConfig
             checkbox_femRefinement.IsChecked = lastFemRefinement;
 
             // Default water levels: just above the bottom (or sludge) up to just below the sensor.
-            if (FX_FemKFactorEstimationWindow.TryCreateFemProfile(ChannelProfile, unit, XOffset, YOffset,
-                    out FemProfile f, out _, Family))
+            if (FX_FemKFactorEstimationWindow.TryCreateFemProfile(ChannelProfile, Unit, XOffset, YOffset,
+                    out FemProfile femProfile, out _, Family))
             {
                 // The outline's bounding box gives the profile's lowest and highest points, from
                 // which the default level range is derived.
-                FemRect outline = FemGeometry.Bounds(FemGeometry.Outline(f, 1024));
+                FemRect outline = FemGeometry.Bounds(FemGeometry.Outline(femProfile, 1024));
                 // The level floor is the sludge surface when the profile has sludge, otherwise the
                 // channel bottom.
-                double sludge = outline.MinY + (f.HasSludge ? f.Sludge : 0.0);
+                double floor = outline.MinY + (femProfile.HasSludge ? femProfile.Sludge : 0.0);
                 // Starts 8% of the way up from the floor. Example: floor 0, top 1000 gives a
                 // minimum of 80.
-                double minLevel = sludge + 0.08 * (outline.MaxY - sludge);
+                double minLevel = floor + 0.08 * (outline.MaxY - floor);
                 // Capped by whichever is lower, the profile top or the sensor, less 2% of the
                 // outline height. Example: top 1000, sensor 900, height 1000 gives 880.
-                double maxLevel = System.Math.Min(outline.MaxY, f.SensorY) - 0.02 * outline.Height;
+                double maxLevel = System.Math.Min(outline.MaxY, femProfile.SensorY) - 0.02 * outline.Height;
                 // The FEM profile uses internal units; dividing by this scale turns the levels
                 // back into the displayed unit, and EstimateFem multiplies by it again.
-                double scale = FX_FemKFactorEstimationWindow.UnitScale(unit);
-                textbox_femMinLevel.Text = mw.formatLevelStringForChannelProfile(minLevel / scale, unit);
-                textbox_femMaxLevel.Text = mw.formatLevelStringForChannelProfile(maxLevel / scale, unit);
+                double scale = FX_FemKFactorEstimationWindow.UnitScale(Unit);
+                textbox_femMinLevel.Text = mw.formatLevelStringForChannelProfile(minLevel / scale, Unit);
+                textbox_femMaxLevel.Text = mw.formatLevelStringForChannelProfile(maxLevel / scale, Unit);
             }
         }
 
@@ -233,13 +232,13 @@ namespace ChannelProfileConfig
                     // is non-null on this branch and FX_ChannelProfilePage on the other.
                     if (IsWL)
                     {
-                        kFactorEstimationWindow kfest = new kFactorEstimationWindow(ChannelProfilePage!,
+                        new kFactorEstimationWindow(ChannelProfilePage!,
                             ChannelProfile, Level, SurfaceVelocity, materialIndex, xAxisStep, yAxisStep,
                             kFactors, yMin, YOffset, XOffset);
                     }
                     else
                     {
-                        FX_kFactorEstimationWindow kfest = new FX_kFactorEstimationWindow(FX_ChannelProfilePage!,
+                        new FX_kFactorEstimationWindow(FX_ChannelProfilePage!,
                             ChannelProfile, Level, SurfaceVelocity, materialIndex, xAxisStep, yAxisStep,
                             kFactors, yMin, YOffset, XOffset);
                     }
@@ -253,8 +252,7 @@ namespace ChannelProfileConfig
 
         private void EstimateFem()
         {
-            string unit = Unit;
-            double scale = FX_FemKFactorEstimationWindow.UnitScale(unit);
+            double scale = FX_FemKFactorEstimationWindow.UnitScale(Unit);
             // Level values are read in the displayed unit and multiplied by scale for the options;
             // slope, level count and mesh sizes are not scaled.
             if (!RegexFloatMatch.IsFloat(textbox_femSlope.Text, out double slope)
@@ -270,7 +268,7 @@ namespace ChannelProfileConfig
 
             // Rebuilt here instead of reused from InitFemInputs, so a profile that fails shows its
             // own error message.
-            if (!FX_FemKFactorEstimationWindow.TryCreateFemProfile(ChannelProfile, unit, XOffset, YOffset,
+            if (!FX_FemKFactorEstimationWindow.TryCreateFemProfile(ChannelProfile, Unit, XOffset, YOffset,
                     out FemProfile profile, out string error, Family))
             {
                 ShowWarning(error);
@@ -308,8 +306,8 @@ namespace ChannelProfileConfig
 
             Close();
             Window win = IsWL
-                ? new FX_FemKFactorEstimationWindow(ChannelProfilePage!, profile, opts, unit, femRoughness)
-                : new FX_FemKFactorEstimationWindow(FX_ChannelProfilePage!, profile, opts, unit, femRoughness);
+                ? new FX_FemKFactorEstimationWindow(ChannelProfilePage!, profile, opts, Unit, femRoughness)
+                : new FX_FemKFactorEstimationWindow(FX_ChannelProfilePage!, profile, opts, Unit, femRoughness);
             win.Show();
         }
 
