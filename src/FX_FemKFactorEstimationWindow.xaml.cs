@@ -40,7 +40,7 @@ namespace ChannelProfileConfig
 
         private static readonly SolidColorBrush RefinementWarningBrush = new SolidColorBrush(Color.FromRgb(200, 210, 224));
 
-        private const string brushes = "#132543#142849#162c4f#172f55#19325c#1b3662#1c3968#1e3d6f#1f4075#21447c#234783#254b89#274f90#295297#2b569e#2d59a1#305ba5#325ea8#3461ac#3764af#3966b3#3b69b7#3e6cba#406fbe#4271c1#4474c5#4777c8#497acc#4b7dcf#4e80d3#5082d6#5385da#5588dd#588be1#5a8ee5#5d91e8#5f93ec#6296ef#6499f3#679cf6#699ffa#6da1fa#70a3fa#73a5fa#77a7fa#7aa9f9#7eacf9#81aef9#84b0f9#88b2f9#8bb4f9#8eb6f8#92b8f8#95baf8#9abdf8#9fc0f8#a3c3f9#a8c6f9#adc9f9#b1ccf9#b6cff9#bbd2f9#bfd5fa#c4d8fa#c9dbfa#cddefa";
+        private const string gradientColorCodes = "#132543#142849#162c4f#172f55#19325c#1b3662#1c3968#1e3d6f#1f4075#21447c#234783#254b89#274f90#295297#2b569e#2d59a1#305ba5#325ea8#3461ac#3764af#3966b3#3b69b7#3e6cba#406fbe#4271c1#4474c5#4777c8#497acc#4b7dcf#4e80d3#5082d6#5385da#5588dd#588be1#5a8ee5#5d91e8#5f93ec#6296ef#6499f3#679cf6#699ffa#6da1fa#70a3fa#73a5fa#77a7fa#7aa9f9#7eacf9#81aef9#84b0f9#88b2f9#8bb4f9#8eb6f8#92b8f8#95baf8#9abdf8#9fc0f8#a3c3f9#a8c6f9#adc9f9#b1ccf9#b6cff9#bbd2f9#bfd5fa#c4d8fa#c9dbfa#cddefa";
 
         private Color[] gradient;
 
@@ -78,7 +78,7 @@ namespace ChannelProfileConfig
             Scale = UnitScale(unit);
             // Split on '#' with empty entries dropped, so the table becomes one colour per entry,
             // lowest speed first.
-            gradient = brushes.Split(new[] { '#' }, StringSplitOptions.RemoveEmptyEntries).Select(c => (Color)ColorConverter.ConvertFromString("#" + c)).ToArray();
+            gradient = gradientColorCodes.Split(new[] { '#' }, StringSplitOptions.RemoveEmptyEntries).Select(c => (Color)ColorConverter.ConvertFromString("#" + c)).ToArray();
             LinearGradientBrush linearGradientBrush = new LinearGradientBrush
             {
                 StartPoint = new Point(0.0, 1.0),

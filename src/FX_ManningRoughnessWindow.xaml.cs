@@ -85,8 +85,8 @@ namespace ChannelProfileConfig
 					return null;
 				}
 				// A null roughness starts the dialog from a new default setting.
-				FX_ManningRoughnessWindow window1 = new FX_ManningRoughnessWindow(fem, unit, roughness ?? new ManningRoughness()) { Owner = Application.Current.MainWindow };
-				return window1.ShowDialog() == true ? window1.Result : null;
+				FX_ManningRoughnessWindow dialog = new FX_ManningRoughnessWindow(fem, unit, roughness ?? new ManningRoughness()) { Owner = Application.Current.MainWindow };
+				return dialog.ShowDialog() == true ? dialog.Result : null;
 			}
 			finally
 			{
